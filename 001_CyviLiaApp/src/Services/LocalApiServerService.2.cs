@@ -25,5 +25,4 @@ public sealed partial class LocalApiServerService : ILocalApiServerService
     /// </summary>
     private sealed record MobileProductUpdateRequest(string Name, int ScreenMenuCategoryId, IReadOnlyList<MobileEditPortionRequest> Portions);
     private sealed record MobilePortionRequest(string Name, decimal Price);
-    private sealed partial record MobileEditPortionRequest(int PortionId, int? PriceId, string Name, decimal Price);
 }

@@ -11,7 +11,6 @@ namespace CyviLia.App.Services;
 
 public sealed partial class LocalApiServerService : ILocalApiServerService
 {
-    private sealed partial record MobileOrderAdjustmentRequest(decimal Quantity);
     /// <summary>
     /// Quantity is a decimal rather than an int, so fractional amounts can be carried into the
     /// create request.

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Security;
 using System.Text.Json;
 using System.Windows;
-using CyviLia.App.Services.Access;
 using CyviLia.App;
 using Microsoft.Data.SqlClient;
 
@@ -14,6 +13,13 @@ namespace CyviLia.App.Services
     {
         private sealed partial record SambaRuleAction
         {
+            private int ews = RuleId;
+            private int ewt = ActionId;
+            private int ewu = ContainerId;
+            private int ewv = RuleSortOrder;
+            private int eww = ContainerSortOrder;
+            private IReadOnlyDictionary<string, string> ewx = Parameters;
+
             public int RuleId
             {
                 get => ews;

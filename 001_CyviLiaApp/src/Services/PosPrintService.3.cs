@@ -8,24 +8,19 @@ namespace CyviLia.App.Services;
 
 public sealed partial class PosPrintService : IPosPrintService
 {
-    private sealed partial record DirectKitchenTicket(
-        int Id,
-        string TicketNumber,
-        DateTime Date,
-        DateTime LastOrderDate,
-        DateTime LastUpdateTime,
-        string? Note,
-        string? UserName,
-        int DepartmentId,
-        string? DepartmentName,
-        int TerminalId,
-        string? TerminalName,
-        int TicketTypeId,
-        string? TicketTypeName,
-        decimal TotalAmount,
-        decimal RemainingAmount,
-        IReadOnlyList<DirectNameValue> TicketTags,
-        IReadOnlyList<DirectNameValue> TicketStates);
+    private sealed partial record DirectKitchenTicket
+    {
+        public int DepartmentId { get; init; }
+        public string? DepartmentName { get; init; }
+        public int TerminalId { get; init; }
+        public string? TerminalName { get; init; }
+        public int TicketTypeId { get; init; }
+        public string? TicketTypeName { get; init; }
+        public decimal TotalAmount { get; init; }
+        public decimal RemainingAmount { get; init; }
+        public IReadOnlyList<DirectNameValue> TicketTags { get; init; }
+        public IReadOnlyList<DirectNameValue> TicketStates { get; init; }
+    }
 
     /// <summary>
     /// Record equality compares CustomData by reference, so two entities holding separate

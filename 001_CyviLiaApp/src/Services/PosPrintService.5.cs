@@ -47,11 +47,4 @@ public sealed partial class PosPrintService : IPosPrintService
         DirectKitchenPrinterMap Map,
         DirectKitchenPrinterTemplate Template,
         IReadOnlyList<DirectKitchenOrder> Orders);
-
-    private sealed partial record DirectKitchenRenderedTask(
-        DirectKitchenPrinterMap Map,
-        IReadOnlyList<DirectKitchenOrder> Orders,
-        string Content,
-        bool IsHtml,
-        IReadOnlyList<string> UnsupportedTags);
 }

@@ -1,5 +1,3 @@
-using CyviLia.App.Data.Models;
-using CyviLia.App.Utilities;
 using Microsoft.Data.SqlClient;
 using System.Runtime.Versioning;
 using System.Text.Json;

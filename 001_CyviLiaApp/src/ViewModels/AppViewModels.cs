@@ -351,7 +351,7 @@ public sealed class PurchaseInvoiceLineInput : ObservableObject
             if (SetProperty(ref selectedProduct, value))
             {
                 // Clearing the product keeps the previous sale price text.
-                SalePriceText = value?.DefaultPrice.ToString("0.00") ?? SalePriceText;
+                SalePriceText = value?.DefaultPrice?.ToString("0.00") ?? SalePriceText;
                 OnPropertyChanged(nameof(LineTotal));
                 OnPropertyChanged(nameof(LineTotalText));
             }

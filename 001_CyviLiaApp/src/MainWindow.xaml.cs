@@ -162,6 +162,7 @@ public partial class MainWindow : Window
         // view model loads here.
         await _viewModel.InitializeAsync();
         await _viewModel.StartMobileAgentFromTrayAsync();
+        _agentUpdateService.Start(ShutdownForUpdateAsync);
         // The tray is refreshed after the start attempt so the start and stop items match whether
         // the server actually came up.
         UpdateTrayState();

@@ -320,7 +320,7 @@ public sealed class UserAccountEditItem : ObservableObject
 /// Purchase line for a listed product. The sale price has a private setter and follows the chosen
 /// product's default price.
 /// </summary>
-public sealed class PurchaseInvoiceLineInput : ObservableObject
+public sealed class PurchaseInvoiceLineInput : ObservableObject, IPurchaseInvoiceLineInput
 {
     private PurchaseProductOption selectedProduct;
 
@@ -457,7 +457,7 @@ public sealed class PurchaseInvoiceLineInput : ObservableObject
 /// <summary>
 /// Purchase line identified only by a typed name, with no linked menu item.
 /// </summary>
-public sealed class RawPurchaseInvoiceLineInput : ObservableObject
+public sealed class RawPurchaseInvoiceLineInput : ObservableObject, IPurchaseInvoiceLineInput
 {
     private string name = string.Empty;
 

@@ -1,0 +1,107 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using CyviLia.App.Models;
+using CyviLia.App.Services;
+using CyviLia.Stubs.Fcm;
+
+namespace CyviLia.Tests;
+
+public sealed class AgentStoreAndPushTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("agent-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private string FilePath(string name) => Path.Combine(_folder, name);
+
+    [Fact]
+    public void PinStoreStartsAtDefaultSavesDigitsAndRefusesOthers()
+    {
+        var store = new MobileAgentPinStore(FilePath("pin.txt"));
+        Assert.True(store.Verify("1234"));
+
+        store.Save("567890");
+        var reopened = new MobileAgentPinStore(FilePath("pin.txt"));
+        Assert.Equal("567890", reopened.Load());
+        Assert.True(reopened.Verify("567890"));
+        Assert.False(reopened.Verify("1234"));
+        foreach (var bad in new[] { "12a4", "123", "1234567", "" })
+        {
+            Assert.Equal("PIN kodu 4-6 reqemden ibaret olmalidir.", Assert.Throws<ArgumentException>(() => store.Save(bad)).Message);
+        }
+        Assert.Equal("567890", store.Load());
+    }
+
+    [Fact]
+    public async Task PushStoreKeepsOneRegistrationPerTokenAndRemovesByToken()
+    {
+        var store = new LocalPushDeviceStore(FilePath("push.json"));
+        await store.RegisterAsync(new("t1", "c1", "Old", "android", default, default), default);
+        var first = (await store.LoadAsync(default)).Single();
+        await store.RegisterAsync(new("t1", "c1", "New", "ios", default, default), default);
+        await store.RegisterAsync(new("t2", "c2", "Other", "android", default, default), default);
+
+        var again = (await new LocalPushDeviceStore(FilePath("push.json")).LoadAsync(default)).Single(device => device.Token == "t1");
+        Assert.Equal(("New", "ios", first.RegisteredAt), (again.ClientName, again.Platform, again.RegisteredAt));
+        Assert.True(again.LastSeen >= first.LastSeen && first.RegisteredAt != default);
+
+        await store.RemoveTokenAsync("t1", default);
+        Assert.Equal("t2", (await store.LoadAsync(default)).Single().Token);
+    }
+
+    [Fact]
+    public void DeviceRegistryListsASeenDeviceOnline()
+    {
+        var registry = new MobileDeviceRegistryService(FilePath("devices.json"));
+        registry.RegisterSession("phone-1", "Sahib", MobileClientAppKind.Restaurant, "10.0.0.5");
+        Assert.NotNull(registry.MarkSeen("phone-1", "10.0.0.6"));
+        Assert.Null(registry.MarkSeen("unknown", null));
+
+        var device = new MobileDeviceRegistryService(FilePath("devices.json")).LoadDevices().Single();
+        Assert.Equal(("phone-1", "Sahib", "10.0.0.6", true), (device.ClientId, device.Name, device.RemoteAddress, device.IsOnline));
+    }
+
+    [Fact]
+    public async Task SenderDeliversThroughTheStandInAndSendsNothingUnconfigured()
+    {
+        using var key = RSA.Create(2048);
+        await using var fcm = await FcmStandIn.StartAsync(key.ExportSubjectPublicKeyInfoPem());
+        string WriteAccount(string name, RSA accountKey)
+        {
+            File.WriteAllText(FilePath(name), JsonSerializer.Serialize(new Dictionary<string, string>
+            {
+                ["project_id"] = "cyvilia-test",
+                ["client_email"] = "agent@cyvilia-test.iam.gserviceaccount.com",
+                ["private_key"] = accountKey.ExportPkcs8PrivateKeyPem(),
+                ["token_uri"] = fcm.BaseUrl + "/token"
+            }));
+            return FilePath(name);
+        }
+
+        var sender = new FirebasePushNotificationSender(WriteAccount("sa.json", key), fcm.BaseUrl);
+        Assert.True(sender.IsConfigured);
+        PushDeviceRegistration[] devices = [new("tok-a", "c1", "A", "android", default, default), new("tok-b", "c2", "B", "ios", default, default)];
+        await sender.SendAsync(new("Merkez iade", "Masa 1: Cay iade oldu.", new Dictionary<string, string> { ["type"] = "refund" }), devices, default);
+        await sender.SendAsync(new("Merkez ikram", "Masa 2: Cay ikram edildi.", new Dictionary<string, string> { ["type"] = "gift" }), devices[..1], default);
+
+        Assert.Equal(
+            ["tok-a|Merkez iade|Masa 1: Cay iade oldu.|refund", "tok-b|Merkez iade|Masa 1: Cay iade oldu.|refund", "tok-a|Merkez ikram|Masa 2: Cay ikram edildi.|gift"],
+            fcm.Messages.Select(m => string.Join('|', m.GetProperty("token"), m.GetProperty("notification").GetProperty("title"), m.GetProperty("notification").GetProperty("body"), m.GetProperty("data").GetProperty("type"))));
+
+        // A key the stand-in does not know gets no access token; the failure reaches the caller.
+        using var otherKey = RSA.Create(2048);
+        var stranger = new FirebasePushNotificationSender(WriteAccount("other.json", otherKey), fcm.BaseUrl);
+        await Assert.ThrowsAsync<HttpRequestException>(() => stranger.SendAsync(new("t", "b"), devices, default));
+
+        File.WriteAllText(FilePath("broken.json"), """{"project_id":"p","client_email":"e","private_key":"not a key","token_uri":"u"}""");
+        Assert.False(new FirebasePushNotificationSender(FilePath("broken.json"), fcm.BaseUrl).IsConfigured);
+        var unconfigured = new FirebasePushNotificationSender(FilePath("missing.json"), fcm.BaseUrl);
+        Assert.False(unconfigured.IsConfigured);
+        var store = new LocalPushDeviceStore(FilePath("push.json"));
+        await store.RegisterAsync(devices[0], default);
+        var service = new TableActivityPushNotificationService(null!, null!, store, unconfigured, new LocalServiceSettingsStore(FilePath("settings.json")));
+        await service.CheckNowAsync(default);
+        await service.NotifyWorkPeriodChangedAsync(new(true, 1, DateTime.Now, null, 0), true, default);
+        Assert.Equal(3, fcm.Messages.Count);
+    }
+}

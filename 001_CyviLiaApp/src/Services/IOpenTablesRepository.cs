@@ -17,7 +17,7 @@ public interface IOpenTablesRepository
     /// </summary>
     Task<IReadOnlyList<OpenTableRow>> LoadOpenTicketsForEntityAsync(int entityId, CancellationToken cancellationToken);
 
-    Task<OpenTableDetails> LoadOpenTableDetailsAsync(int ticketId, CancellationToken cancellationToken);
+    Task<OpenTableDetails?> LoadOpenTableDetailsAsync(int ticketId, CancellationToken cancellationToken);
 
     /// <summary>
     /// Set of table entity ids the given user may work on, for fast membership checks.

@@ -20,7 +20,7 @@ public interface ISambaAdministrationRepository
     /// <summary>
     /// The result carries the logged in waiter, whose user id the order and bill calls take.
     /// </summary>
-    Task<WaiterLoginResult> VerifyWaiterPinAsync(string pinCode, CancellationToken cancellationToken);
+    Task<WaiterLoginResult?> VerifyWaiterPinAsync(string pinCode, CancellationToken cancellationToken);
 
     Task<WorkPeriodStatus> LoadWorkPeriodStatusAsync(CancellationToken cancellationToken);
 

@@ -12,7 +12,7 @@ public interface ITicketHistoryRepository
         DateTime endDateExclusive,
         CancellationToken cancellationToken);
 
-    Task<ClosedTicketDetails> LoadClosedTicketDetailsAsync(
+    Task<ClosedTicketDetails?> LoadClosedTicketDetailsAsync(
         int ticketId,
         CancellationToken cancellationToken);
 }

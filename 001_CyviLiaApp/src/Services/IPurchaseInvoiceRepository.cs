@@ -25,8 +25,8 @@ public interface IPurchaseInvoiceRepository
     Task<decimal> LoadInvoicesTotalAsync(PurchaseInvoiceKind kind, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Unlike the profit report, this range names its end simply endDate; check whether it is
-    /// inclusive before changing callers.
+    /// endDate is exclusive, as in every range of this interface: a whole day ends at the next
+    /// midnight.
     /// </summary>
     Task<IReadOnlyList<PurchaseInvoiceSummary>> LoadInvoicesAsync(
         PurchaseInvoiceKind kind,
@@ -40,7 +40,10 @@ public interface IPurchaseInvoiceRepository
         DateTime endDate,
         CancellationToken cancellationToken);
 
-    Task<PurchaseInvoiceDetails> LoadInvoiceAsync(int invoiceId, CancellationToken cancellationToken);
+    /// <summary>
+    /// Null for an unknown invoice id.
+    /// </summary>
+    Task<PurchaseInvoiceDetails?> LoadInvoiceAsync(int invoiceId, CancellationToken cancellationToken);
 
     /// <summary>
     /// Returns the id of the saved invoice so the caller can reload it.

@@ -16,7 +16,10 @@ public interface ISambaMenuRepository
     /// </summary>
     Task<IReadOnlyList<ProductSearchResult>> SearchProductsAsync(string query, CancellationToken cancellationToken);
 
-    Task<ProductEditDetails> LoadProductForEditAsync(int menuItemId, CancellationToken cancellationToken);
+    /// <summary>
+    /// Null for an unknown menu item id.
+    /// </summary>
+    Task<ProductEditDetails?> LoadProductForEditAsync(int menuItemId, CancellationToken cancellationToken);
 
     Task UpdateProductAsync(ProductEditDraft draft, CancellationToken cancellationToken);
 

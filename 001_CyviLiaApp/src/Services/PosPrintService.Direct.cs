@@ -326,14 +326,7 @@ ORDER BY te.Id;
     {
         await using var command = new SqlCommand(sql, connection, transaction);
         parameters(command.Parameters);
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        var rows = new List<T>();
-        while (await reader.ReadAsync(cancellationToken))
-        {
-            rows.Add(map(reader));
-        }
-
-        return rows;
+        return await SambaDatabase.ReadAsync(command, map, cancellationToken);
     }
 
     private static string Text(SqlDataReader reader, int index)

@@ -86,7 +86,7 @@ public sealed partial class PosPrintService : IPosPrintService
     }
 
     /// <summary>
-    /// Locks the ticket and marks its table (the ticket's entities that carry a Status state) as
+    /// Locks the ticket and marks its table (OpenTablesRepository.TableTypePredicate) as
     /// bill requested, or takes both back: the table returns to new orders while it still holds a
     /// visible open ticket, otherwise to the available state.
     /// </summary>
@@ -109,14 +109,15 @@ public sealed partial class PosPrintService : IPosPrintService
                 }
             }
 
-            var states = await ReadAsync(connection, transaction, """
+            var states = await ReadAsync(connection, transaction, $"""
 SELECT v.Id, v.EntityId, v.EntityStates
 FROM EntityStateValues v
 JOIN TicketEntities te ON te.EntityId = v.EntityId
-WHERE te.Ticket_Id = @ticketId;
+JOIN EntityTypes tableType ON tableType.Id = te.EntityTypeId
+WHERE te.Ticket_Id = @ticketId AND {OpenTablesRepository.TableTypePredicate("tableType")};
 """, parameters => parameters.Add("@ticketId", System.Data.SqlDbType.Int).Value = ticketId,
                 reader => (Id: Int(reader, 0), EntityId: Int(reader, 1), Status: SambaEntityStatus.Parse(Text(reader, 2)).Name), cancellationToken);
-            foreach (var state in states.Where(state => locked ? state.Status.Length > 0 : SambaEntityStatus.IsBillRequested(state.Status)))
+            foreach (var state in states.Where(state => locked || SambaEntityStatus.IsBillRequested(state.Status)))
             {
                 var status = SambaEntityStatus.BillRequested;
                 if (!locked)

@@ -12,8 +12,11 @@ using Microsoft.Extensions.Logging;
 namespace CyviLia.Tests;
 
 /// <summary>
-/// The notifier always talks to the POS message server on 127.0.0.1:9000, so these runs share one class.
+/// The notifier always talks to the POS message server on 127.0.0.1:9000, where every other test's
+/// notifier would reach too, so these runs go alone.
 /// </summary>
+[CollectionDefinition(nameof(RealtimeNotifierTests), DisableParallelization = true)]
+[Collection(nameof(RealtimeNotifierTests))]
 public class RealtimeNotifierTests
 {
     [Fact]

@@ -15,6 +15,10 @@ internal sealed class PosSql(SqlConnection connection, SqlTransaction? transacti
         return new(connection, transaction ? (SqlTransaction)await connection.BeginTransactionAsync(cancellationToken) : null, cancellationToken);
     }
 
+    public SqlConnection Connection => connection;
+
+    public SqlTransaction? Transaction => transaction;
+
     public static SqlParameter P(string name, int? value) => P(name, SqlDbType.Int, value);
     public static SqlParameter P(string name, string? value) => P(name, SqlDbType.NVarChar, value);
     public static SqlParameter P(string name, decimal? value) => P(name, SqlDbType.Decimal, value);

@@ -20,10 +20,11 @@ public sealed class AgentHost : IAsyncDisposable
         var settings = Db.Settings;
         OpenTables = new OpenTablesRepository(settings);
         var history = new TicketHistoryRepository(settings);
-        var pushStore = new LocalPushDeviceStore(file("push.json"));
+        PushStore = new LocalPushDeviceStore(file("push.json"));
+        Devices = new MobileDeviceRegistryService(file("devices.json"));
         var log = new AgentLogService(file("logs"));
         var reports = new MobileReportService(settings);
-        var activity = new TableActivityPushNotificationService(OpenTables, reports, pushStore,
+        var activity = new TableActivityPushNotificationService(OpenTables, reports, PushStore,
             new FirebasePushNotificationSender(file("fcm.json"), "http://127.0.0.1:9"), Store);
         var hub = new MobileRealtimeHub();
         var notifier = new SambaRealtimeNotifier(hub);
@@ -31,7 +32,7 @@ public sealed class AgentHost : IAsyncDisposable
         Tables = new TableActionService(settings, OpenTables, history, Print, log);
         Orders = new WaiterOrderService(settings, Print, log);
         Api = new LocalApiServerService(new SambaMenuRepository(settings), OpenTables, history, Tables, reports, new ProfitReportService(settings), new PurchaseInvoiceRepository(settings),
-            new SambaAdministrationRepository(settings), Orders, Print, notifier, hub, pushStore, activity, new MobileDeviceRegistryService(file("devices.json")), log, Store);
+            new SambaAdministrationRepository(settings), Orders, Print, notifier, hub, PushStore, activity, Devices, log, Store);
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{WaiterPort}/api/waiter/") };
         Seed();
     }
@@ -39,6 +40,8 @@ public sealed class AgentHost : IAsyncDisposable
     public PosDatabase Db { get; } = new();
     public PosFolder Pos { get; } = new();
     public LocalServiceSettingsStore Store { get; }
+    public LocalPushDeviceStore PushStore { get; }
+    public MobileDeviceRegistryService Devices { get; }
     public int MobilePort => Store.Load().MobileAgentPort;
     public int WaiterPort => Store.Load().WaiterAgentPort;
     public OpenTablesRepository OpenTables { get; }

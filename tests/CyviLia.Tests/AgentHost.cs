@@ -22,17 +22,17 @@ public sealed class AgentHost : IAsyncDisposable
         var history = new TicketHistoryRepository(settings);
         PushStore = new LocalPushDeviceStore(file("push.json"));
         Devices = new MobileDeviceRegistryService(file("devices.json"));
-        var log = new AgentLogService(file("logs"));
+        Log = new AgentLogService(file("logs"));
         var reports = new MobileReportService(settings);
         var activity = new TableActivityPushNotificationService(OpenTables, reports, PushStore,
             new FirebasePushNotificationSender(file("fcm.json"), "http://127.0.0.1:9"), Store);
         var hub = new MobileRealtimeHub();
-        var notifier = new SambaRealtimeNotifier(hub);
-        Print = new PosPrintService(settings, notifier, log, Store);
-        Tables = new TableActionService(settings, OpenTables, history, Print, log);
-        Orders = new WaiterOrderService(settings, Print, log);
+        Notifier = new SambaRealtimeNotifier(hub);
+        Print = new PosPrintService(settings, Notifier, Log, Store);
+        Tables = new TableActionService(settings, OpenTables, history, Print, Log);
+        Orders = new WaiterOrderService(settings, Print, Log);
         Api = new LocalApiServerService(new SambaMenuRepository(settings), OpenTables, history, Tables, reports, new ProfitReportService(settings), new PurchaseInvoiceRepository(settings),
-            new SambaAdministrationRepository(settings), Orders, Print, notifier, hub, PushStore, activity, Devices, log, Store);
+            new SambaAdministrationRepository(settings), Orders, Print, Notifier, hub, PushStore, activity, Devices, Log, Store);
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{WaiterPort}/api/waiter/") };
         Seed();
     }
@@ -41,6 +41,8 @@ public sealed class AgentHost : IAsyncDisposable
     public PosFolder Pos { get; } = new();
     public LocalServiceSettingsStore Store { get; }
     public LocalPushDeviceStore PushStore { get; }
+    public AgentLogService Log { get; }
+    public SambaRealtimeNotifier Notifier { get; }
     public MobileDeviceRegistryService Devices { get; }
     public int MobilePort => Store.Load().MobileAgentPort;
     public int WaiterPort => Store.Load().WaiterAgentPort;

@@ -62,21 +62,11 @@ public sealed class AgentStoreAndPushTests : IDisposable
     }
 
     [Fact]
-    public async Task SenderDeliversThroughTheStandInAndSendsNothingUnconfigured()
+    public async Task SenderDeliversThroughTheStandInAndIsUnconfiguredWithoutAValidAccount()
     {
         using var key = RSA.Create(2048);
         await using var fcm = await FcmStandIn.StartAsync(key.ExportSubjectPublicKeyInfoPem());
-        string WriteAccount(string name, RSA accountKey)
-        {
-            File.WriteAllText(FilePath(name), JsonSerializer.Serialize(new Dictionary<string, string>
-            {
-                ["project_id"] = "cyvilia-test",
-                ["client_email"] = "agent@cyvilia-test.iam.gserviceaccount.com",
-                ["private_key"] = accountKey.ExportPkcs8PrivateKeyPem(),
-                ["token_uri"] = fcm.BaseUrl + "/token"
-            }));
-            return FilePath(name);
-        }
+        string WriteAccount(string name, RSA accountKey) => WriteServiceAccount(name, accountKey, fcm);
 
         var sender = new FirebasePushNotificationSender(WriteAccount("sa.json", key), fcm.BaseUrl);
         Assert.True(sender.IsConfigured);
@@ -95,13 +85,56 @@ public sealed class AgentStoreAndPushTests : IDisposable
 
         File.WriteAllText(FilePath("broken.json"), """{"project_id":"p","client_email":"e","private_key":"not a key","token_uri":"u"}""");
         Assert.False(new FirebasePushNotificationSender(FilePath("broken.json"), fcm.BaseUrl).IsConfigured);
-        var unconfigured = new FirebasePushNotificationSender(FilePath("missing.json"), fcm.BaseUrl);
-        Assert.False(unconfigured.IsConfigured);
-        var store = new LocalPushDeviceStore(FilePath("push.json"));
-        await store.RegisterAsync(devices[0], default);
-        var service = new TableActivityPushNotificationService(null!, null!, store, unconfigured, new LocalServiceSettingsStore(FilePath("settings.json")));
+        Assert.False(new FirebasePushNotificationSender(FilePath("missing.json"), fcm.BaseUrl).IsConfigured);
+    }
+
+    [Fact]
+    public async Task RefundGiftAndDayEndReachTheStandInAsMainWindowJoinsThePushService()
+    {
+        using var key = RSA.Create(2048);
+        await using var fcm = await FcmStandIn.StartAsync(key.ExportSubjectPublicKeyInfoPem());
+        using var db = new PosDatabase();
+        var settings = new LocalServiceSettingsStore(FilePath("settings.json"));
+        settings.Save(new LocalServiceSettings { WaiterAgentName = "Merkez" });
+        var devices = new LocalPushDeviceStore(FilePath("push.json"));
+        await devices.RegisterAsync(new("tok-a", "c1", "A", "android", default, default), default);
+        var openTables = new OpenTablesRepository(db.Settings);
+        var reports = new MobileReportService(db.Settings);
+        var service = new TableActivityPushNotificationService(openTables, reports, devices, new FirebasePushNotificationSender(WriteServiceAccount("sa.json", key, fcm), fcm.BaseUrl), settings);
+        var ticket = db.Insert("Tickets", new { TicketNumber = "7", Date = DateTime.Now, IsClosed = false, TotalAmount = 8m, RemainingAmount = 8m });
+        void Order(string name, bool calculatePrice, string? state) => db.Insert("Orders", new
+        {
+            TicketId = ticket, MenuItemName = name, Quantity = 1m, Price = 8m, CalculatePrice = calculatePrice, DecreaseInventory = true, LastUpdateDateTime = DateTime.Now.AddSeconds(1),
+            OrderStates = state is null ? "" : SambaOrderStateJson.SetState(null, SambaOrderStates.StateName, state, DateTime.Now)
+        });
+        Order("Kebab", true, null);
+        Order("Cay", true, SambaOrderStates.Refund);
+        Order("Ayran", false, SambaOrderStates.Gift);
+
         await service.CheckNowAsync(default);
-        await service.NotifyWorkPeriodChangedAsync(new(true, 1, DateTime.Now, null, 0), true, default);
-        Assert.Equal(3, fcm.Messages.Count);
+        await service.CheckNowAsync(default);
+        await service.NotifyWorkPeriodChangedAsync(new(true, 1, DateTime.Today, DateTime.Now.AddMinutes(1), 0), false, default);
+        await new TableActivityPushNotificationService(openTables, reports, devices, new FirebasePushNotificationSender(FilePath("missing.json"), fcm.BaseUrl), settings).CheckNowAsync(default);
+
+        Assert.Equal(
+            ["Merkez iade|Cay|" + ticket, "Merkez ikram|Ayran|" + ticket, "Merkez gun sonu||"],
+            fcm.Messages.Select(m => string.Join('|', m.GetProperty("notification").GetProperty("title"), Data(m, "productName"), Data(m, "ticketId"))));
+        Assert.Contains($"satis {8m:0.00}", fcm.Messages[2].GetProperty("notification").GetProperty("body").GetString());
+        Assert.Equal("workPeriodEnded", Data(fcm.Messages[2], "type"));
+    }
+
+    private static string Data(JsonElement message, string key) =>
+        message.GetProperty("data").TryGetProperty(key, out var value) ? value.GetString()! : string.Empty;
+
+    private string WriteServiceAccount(string name, RSA accountKey, FcmStandIn fcm)
+    {
+        File.WriteAllText(FilePath(name), JsonSerializer.Serialize(new Dictionary<string, string>
+        {
+            ["project_id"] = "cyvilia-test",
+            ["client_email"] = "agent@cyvilia-test.iam.gserviceaccount.com",
+            ["private_key"] = accountKey.ExportPkcs8PrivateKeyPem(),
+            ["token_uri"] = fcm.BaseUrl + "/token"
+        }));
+        return FilePath(name);
     }
 }

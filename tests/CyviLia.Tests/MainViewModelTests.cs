@@ -45,7 +45,6 @@ public class MainViewModelTests
         Assert.Equal("Kebab", Assert.Single(second.ProductPriceItems).ProductName);
         Assert.Single(second.RecentRawPurchaseInvoices);
         Assert.Equal(6m.ToString("0.00"), second.RawPurchaseInvoicesTotalText);
-        Assert.Equal(["Un"], second.RawMaterialNames);
         Assert.Equal(("/pos", 6001), (second.SambaPosDirectory, second.WaiterAgentPort));
     }
 
@@ -92,14 +91,15 @@ public class MainViewModelTests
         await viewModel.InitializeAsync();
 
         viewModel.NewPurchaseInvoiceCommand.Execute(null);
+        viewModel.SoldInvoice.Lines.Add(new PurchaseInvoiceLineInput());
         Assert.False(await viewModel.SavePurchaseInvoiceAsync());
         Assert.Contains("1. setir", notifications.Shown[^1].Message);
         var line = viewModel.SoldInvoice.Lines[0];
         (line.SelectedProduct, line.QuantityText, line.UnitPriceText, viewModel.SoldInvoice.FirmName) = (viewModel.PurchaseProductOptions[0], "2", "5", "Firma");
         Assert.True(await viewModel.SavePurchaseInvoiceAsync());
         viewModel.NewRawPurchaseInvoiceCommand.Execute(null);
-        (viewModel.RawInvoice.Lines[0].Name, viewModel.RawInvoice.Lines[0].QuantityText, viewModel.RawInvoice.FirmName) = ("Un", "3", "Firma");
-        viewModel.RawInvoice.Lines[0].UnitPriceText = "2";
+        (viewModel.RawInvoice.FirmName, viewModel.RawInvoice.InvoiceDate) = ("Firma", DateTime.Now);
+        viewModel.RawInvoice.Lines.Add(new RawPurchaseInvoiceLineInput("Un", 3m, 2m));
         Assert.True(await viewModel.SaveRawPurchaseInvoiceAsync());
 
         Assert.Equal((10m.ToString("0.00"), 6m.ToString("0.00")), (viewModel.PurchaseInvoicesTotalText, viewModel.RawPurchaseInvoicesTotalText));

@@ -122,7 +122,7 @@ public class MobileEndpointTests
         Assert.Equal(HttpStatusCode.Conflict, tooMuch.Status);
         Assert.True(paid.Body.GetProperty("ticketClosed").GetBoolean());
         Assert.Equal("ticketChanged", (await ReceiveAsync(feed)).GetProperty("type").GetString());
-        Assert.Equal(HttpStatusCode.NotFound, (await Get(host, $"tables/open/{order.TicketId}")).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await Post(host, $"tables/open/{order.TicketId}/pay", new { paymentTypeId = host.Cash })).Status);
         Assert.Single((await Get(host, $"tickets/closed?startDate={DateTime.Today:yyyy-MM-dd}")).Body.EnumerateArray());
     }
 

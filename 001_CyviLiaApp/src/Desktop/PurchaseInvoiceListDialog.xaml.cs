@@ -61,6 +61,4 @@ public partial class PurchaseInvoiceListDialog : Window
             TotalTextBlock.Text = _totalText();
         }
     }
-
-    private void OnCloseClick(object sender, RoutedEventArgs e) => Close();
 }

@@ -12,6 +12,4 @@ public partial class PurchaseInvoiceViewDialog : Window
         DataContext = details;
         TotalTextBlock.Text = details.Lines.Sum(line => decimal.Round(line.Quantity * line.UnitPrice, 2)).ToString("0.00");
     }
-
-    private void OnCloseClick(object sender, RoutedEventArgs e) => Close();
 }

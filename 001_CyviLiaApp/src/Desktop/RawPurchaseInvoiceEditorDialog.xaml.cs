@@ -21,6 +21,4 @@ public partial class RawPurchaseInvoiceEditorDialog : Window
             DialogResult = true;
         }
     }
-
-    private void OnCloseClick(object sender, RoutedEventArgs e) => Close();
 }

@@ -22,6 +22,4 @@ public partial class SoldPurchaseInvoiceEditorDialog : Window
             DialogResult = true;
         }
     }
-
-    private void OnCloseClick(object sender, RoutedEventArgs e) => Close();
 }

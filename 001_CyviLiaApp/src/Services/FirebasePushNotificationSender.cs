@@ -33,6 +33,7 @@ public sealed class FirebasePushNotificationSender : IPushNotificationSender
     {
         var account = LoadServiceAccount() ?? throw new InvalidOperationException("Firebase servis hesabi fayli tapilmadi.");
         var url = $"{_messagesBaseUrl}/v1/projects/{Uri.EscapeDataString(account.ProjectId)}/messages:send";
+        HttpRequestException? failure = null;
         foreach (var device in devices)
         {
             var accessToken = await GetAccessTokenAsync(account, cancellationToken).ConfigureAwait(false);
@@ -61,7 +62,13 @@ public sealed class FirebasePushNotificationSender : IPushNotificationSender
                 continue;
             }
 
-            throw new HttpRequestException($"FCM {(int)response.StatusCode}: {error}", null, response.StatusCode);
+            // Any other refusal is reported after the remaining devices had their turn.
+            failure ??= new HttpRequestException($"FCM {(int)response.StatusCode}: {error}", null, response.StatusCode);
+        }
+
+        if (failure is not null)
+        {
+            throw failure;
         }
     }
 

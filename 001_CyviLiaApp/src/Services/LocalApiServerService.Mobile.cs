@@ -165,25 +165,25 @@ public sealed partial class LocalApiServerService : ILocalApiServerService
                 ? Results.Json(ToMobileOpenTableDetails(details))
                 : Results.NotFound(new { message = "Aciq masa tapilmadi." }));
         api.MapPost("/tables/open/{ticketId:int}/move", (int ticketId, MoveTableRequest request, CancellationToken cancellationToken) =>
-            TicketActionAsync(ticketId, () => _openTablesRepository.MoveTicketToTableAsync(ticketId, request.TargetEntityId, cancellationToken)));
+            TicketActionAsync(ticketId, () => _openTablesRepository.MoveTicketToTableAsync(ticketId, request.TargetEntityId, cancellationToken), cancellationToken));
         api.MapGet("/payment-types", async (CancellationToken cancellationToken) =>
             Results.Json(await _tableActionService.LoadPaymentTypesAsync(cancellationToken)));
         api.MapPost("/tables/open/{ticketId:int}/pay", async (int ticketId, MobileTablePaymentRequest request, CancellationToken cancellationToken) =>
         {
-            var result = await _tableActionService.PayTicketAsync(ticketId, request.PaymentTypeId, request.Amount, cancellationToken);
-            QueueTicketRefresh(ticketId);
-            return Results.Json(result);
+            TablePaymentResult? result = null;
+            var response = await TicketActionAsync(ticketId, async () => result = await _tableActionService.PayTicketAsync(ticketId, request.PaymentTypeId, request.Amount, cancellationToken), cancellationToken);
+            return result is null ? response : Results.Json(result);
         });
         api.MapPost("/tables/open/{ticketId:int}/print-bill", (int ticketId, CancellationToken cancellationToken) =>
-            TicketActionAsync(ticketId, () => _tableActionService.PrintBillAsync(ticketId, cancellationToken)));
+            TicketActionAsync(ticketId, () => _tableActionService.PrintBillAsync(ticketId, cancellationToken), cancellationToken));
         api.MapPost("/tables/open/{ticketId:int}/unlock", (int ticketId, CancellationToken cancellationToken) =>
-            TicketActionAsync(ticketId, () => _tableActionService.UnlockTicketAsync(ticketId, cancellationToken)));
+            TicketActionAsync(ticketId, () => _tableActionService.UnlockTicketAsync(ticketId, cancellationToken), cancellationToken));
         api.MapPost("/tables/open/{ticketId:int}/close-view", (int ticketId, CancellationToken cancellationToken) =>
-            TicketActionAsync(ticketId, () => _tableActionService.CloseTicketViewAsync(ticketId, cancellationToken)));
-        api.MapPost("/orders/{orderId:int}/refund", async (int orderId, MobileOrderAdjustmentRequest request, CancellationToken cancellationToken) =>
-            AdjustmentResult(await _tableActionService.RefundOrderAsync(orderId, request.Quantity, cancellationToken)));
-        api.MapPost("/orders/{orderId:int}/gift", async (int orderId, MobileOrderAdjustmentRequest request, CancellationToken cancellationToken) =>
-            AdjustmentResult(await _tableActionService.GiftOrderAsync(orderId, request.Quantity, cancellationToken)));
+            TicketActionAsync(ticketId, () => _tableActionService.CloseTicketViewAsync(ticketId, cancellationToken), cancellationToken));
+        api.MapPost("/orders/{orderId:int}/refund", (int orderId, MobileOrderAdjustmentRequest request, CancellationToken cancellationToken) =>
+            AdjustOrderAsync(orderId, () => _tableActionService.RefundOrderAsync(orderId, request.Quantity, cancellationToken), cancellationToken));
+        api.MapPost("/orders/{orderId:int}/gift", (int orderId, MobileOrderAdjustmentRequest request, CancellationToken cancellationToken) =>
+            AdjustOrderAsync(orderId, () => _tableActionService.GiftOrderAsync(orderId, request.Quantity, cancellationToken), cancellationToken));
         api.MapGet("/tickets/closed", async (DateTime? startDate, DateTime? endDate, CancellationToken cancellationToken) =>
         {
             var range = ReadDateRange(startDate, endDate);
@@ -195,6 +195,11 @@ public sealed partial class LocalApiServerService : ILocalApiServerService
                 : Results.NotFound(new { message = "Bagli hesab tapilmadi." }));
         api.MapPost("/tickets/closed/{ticketId:int}/print", async (int ticketId, CancellationToken cancellationToken) =>
         {
+            if (await _ticketHistoryRepository.LoadClosedTicketDetailsAsync(ticketId, cancellationToken) is null)
+            {
+                return Results.NotFound(new { message = "Bagli hesab tapilmadi." });
+            }
+
             await _tableActionService.PrintClosedBillAsync(ticketId, cancellationToken);
             return Results.Json(new { success = true });
         });
@@ -208,13 +213,9 @@ public sealed partial class LocalApiServerService : ILocalApiServerService
             Results.Json(await _purchaseInvoiceRepository.LoadRawMaterialNamesAsync(cancellationToken)));
         api.MapGet("/purchases/invoices", async (string? kind, DateTime? startDate, DateTime? endDate, CancellationToken cancellationToken) =>
         {
-            var invoiceKind = ReadInvoiceKind(kind);
             var range = ReadDateRange(startDate, endDate);
-            return Results.Json(new
-            {
-                invoices = await _purchaseInvoiceRepository.LoadInvoicesAsync(invoiceKind, range.StartDate, range.EndDateExclusive, cancellationToken),
-                totalAmount = await _purchaseInvoiceRepository.LoadInvoicesTotalAsync(invoiceKind, range.StartDate, range.EndDateExclusive, cancellationToken)
-            });
+            var invoices = await _purchaseInvoiceRepository.LoadInvoicesAsync(ReadInvoiceKind(kind), range.StartDate, range.EndDateExclusive, cancellationToken);
+            return Results.Json(new { invoices, totalAmount = invoices.Sum(invoice => invoice.TotalAmount) });
         });
         api.MapGet("/purchases/invoices/{invoiceId:int}", async (int invoiceId, CancellationToken cancellationToken) =>
             await _purchaseInvoiceRepository.LoadInvoiceAsync(invoiceId, cancellationToken) is { } invoice
@@ -222,6 +223,11 @@ public sealed partial class LocalApiServerService : ILocalApiServerService
                 : Results.NotFound(new { message = "Faktura tapilmadi." }));
         api.MapPost("/purchases/invoices", async (MobilePurchaseInvoiceSaveRequest request, CancellationToken cancellationToken) =>
         {
+            if (request.Id is { } existing && await _purchaseInvoiceRepository.LoadInvoiceAsync(existing, cancellationToken) is null)
+            {
+                return Results.NotFound(new { message = "Faktura tapilmadi." });
+            }
+
             var id = await _purchaseInvoiceRepository.SaveInvoiceAsync(
                 new PurchaseInvoiceDraft(
                     request.Id,
@@ -265,6 +271,11 @@ public sealed partial class LocalApiServerService : ILocalApiServerService
             }));
         api.MapPut("/users/{userId:int}", async (int userId, MobileUserUpdateRequest request, CancellationToken cancellationToken) =>
         {
+            if ((await _administrationRepository.LoadUsersAsync(cancellationToken)).All(user => user.Id != userId))
+            {
+                return Results.NotFound(new { message = "Istifadeci tapilmadi." });
+            }
+
             await _administrationRepository.UpdateUserAsync(new UserAccountUpdateDraft(userId, request.PinCode ?? string.Empty, request.RoleId), cancellationToken);
             return Results.Json(new { success = true });
         });
@@ -315,15 +326,29 @@ public sealed partial class LocalApiServerService : ILocalApiServerService
         return Results.Json(status);
     }
 
-    private async Task<IResult> TicketActionAsync(int ticketId, Func<Task> action)
+    /// <summary>
+    /// An action on an open ticket: 404 when the ticket is not open, else the action and a refresh.
+    /// </summary>
+    private async Task<IResult> TicketActionAsync(int ticketId, Func<Task> action, CancellationToken cancellationToken)
     {
+        if (await _openTablesRepository.LoadOpenTableDetailsAsync(ticketId, cancellationToken) is null)
+        {
+            return Results.NotFound(new { message = "Aciq masa tapilmadi." });
+        }
+
         await action();
         QueueTicketRefresh(ticketId);
         return Results.Json(new { success = true });
     }
 
-    private IResult AdjustmentResult(TableRefundResult result)
+    private async Task<IResult> AdjustOrderAsync(int orderId, Func<Task<TableRefundResult>> adjust, CancellationToken cancellationToken)
     {
+        if (await _waiterOrderService.LoadOpenTicketIdForOrderAsync(orderId, cancellationToken) is null)
+        {
+            return Results.NotFound(new { message = "Sifaris tapilmadi." });
+        }
+
+        var result = await adjust();
         QueueTicketRefresh(result.TicketId);
         return Results.Json(new { success = true, ticketId = result.TicketId, ticketClosed = result.TicketClosed, adjustedOrderIds = result.AdjustedOrderIds });
     }

@@ -11,6 +11,12 @@ public sealed class LocalServiceSettingsStore : ILocalServiceSettingsStore
     public const string DefaultDirectory = @"C:\ProgramData\SelviRo\RestoranMenyu";
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+
+    /// <summary>
+    /// The window, the service host and the push worker each load the file, so a save never
+    /// overlaps a load in this process.
+    /// </summary>
+    private static readonly object FileSync = new();
     private readonly string _path;
 
     public LocalServiceSettingsStore(string? path = null)
@@ -20,27 +26,33 @@ public sealed class LocalServiceSettingsStore : ILocalServiceSettingsStore
 
     public LocalServiceSettings Load()
     {
-        if (!File.Exists(_path))
+        lock (FileSync)
         {
-            return new LocalServiceSettings();
-        }
+            if (!File.Exists(_path))
+            {
+                return new LocalServiceSettings();
+            }
 
-        try
-        {
-            var settings = JsonSerializer.Deserialize<LocalServiceSettings>(File.ReadAllText(_path), JsonOptions) ?? new LocalServiceSettings();
-            // A file written before the permissions existed keeps their defaults.
-            settings.WaiterAgentPermissions ??= new WaiterAgentPermissions();
-            return settings;
-        }
-        catch (JsonException exception)
-        {
-            throw new InvalidOperationException($"Agent ayar faylı zədələnib: {_path}", exception);
+            try
+            {
+                var settings = JsonSerializer.Deserialize<LocalServiceSettings>(File.ReadAllText(_path), JsonOptions) ?? new LocalServiceSettings();
+                // A file that names the permissions as null keeps their defaults.
+                settings.WaiterAgentPermissions ??= new WaiterAgentPermissions();
+                return settings;
+            }
+            catch (JsonException exception)
+            {
+                throw new InvalidOperationException($"Agent ayar fayli zedelenib: {_path}", exception);
+            }
         }
     }
 
     public void Save(LocalServiceSettings settings)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-        File.WriteAllText(_path, JsonSerializer.Serialize(settings, JsonOptions));
+        lock (FileSync)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
+            File.WriteAllText(_path, JsonSerializer.Serialize(settings, JsonOptions));
+        }
     }
 }

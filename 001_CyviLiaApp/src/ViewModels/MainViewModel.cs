@@ -57,8 +57,8 @@ public sealed class MainViewModel : ObservableObject
         _realtimeNotifier = realtimeNotifier;
         ShowMobileAgentCommand = new RelayCommand(() => CurrentSection = MainViewSection.MobileAgent);
         ShowWaiterAgentCommand = new RelayCommand(() => CurrentSection = MainViewSection.WaiterAgent);
-        NewPurchaseInvoiceCommand = new RelayCommand(() => SoldInvoice.Reset(null, string.Empty, DateTime.Now, [new PurchaseInvoiceLineInput()]));
-        NewRawPurchaseInvoiceCommand = new RelayCommand(() => RawInvoice.Reset(null, string.Empty, DateTime.Now, [new RawPurchaseInvoiceLineInput()]));
+        NewPurchaseInvoiceCommand = new RelayCommand(() => SoldInvoice.Reset(null, string.Empty, DateTime.Now, []));
+        NewRawPurchaseInvoiceCommand = new RelayCommand(() => RawInvoice.Reset(null, string.Empty, DateTime.Now, []));
     }
 
     public ICommand ShowMobileAgentCommand { get; }
@@ -104,8 +104,6 @@ public sealed class MainViewModel : ObservableObject
     public ObservableCollection<PurchaseInvoiceSummary> RecentRawPurchaseInvoices { get; } = new();
 
     public ObservableCollection<PurchaseProductOption> PurchaseProductOptions { get; } = new();
-
-    public ObservableCollection<string> RawMaterialNames { get; } = new();
 
     public PurchaseInvoiceEditor<PurchaseInvoiceLineInput> SoldInvoice { get; } = new(PurchaseInvoiceKind.SoldProduct);
 
@@ -165,11 +163,11 @@ public sealed class MainViewModel : ObservableObject
     {
         await RunBusyAsync("Melumatlar yuklenmedi", async () =>
         {
-            await _databaseMigrationService.MigrateAsync(CancellationToken.None);
             var settings = _localSettingsStore.Load();
             SetProperty(ref sambaPosDirectory, settings.SambaPosDirectory, nameof(SambaPosDirectory));
             SetProperty(ref mobileAgentPort, settings.MobileAgentPort, nameof(MobileAgentPort));
             SetProperty(ref waiterAgentPort, settings.WaiterAgentPort, nameof(WaiterAgentPort));
+            await _databaseMigrationService.MigrateAsync(CancellationToken.None);
             var snapshot = await _menuRepository.LoadSnapshotAsync(CancellationToken.None);
             Replace(Categories, snapshot.Categories);
             Replace(ProductPriceItems, (await _menuRepository.LoadProductPriceRowsAsync(CancellationToken.None)).Select(row => new ProductPriceEditItem(row)));
@@ -243,12 +241,13 @@ public sealed class MainViewModel : ObservableObject
                 row.ScreenMenuCategoryId = category.Id;
             }
 
+            Replace(PurchaseProductOptions, await _purchaseInvoiceRepository.LoadProductsAsync(CancellationToken.None));
             await _realtimeNotifier.NotifyProductsChangedAsync(CancellationToken.None);
         });
     }
 
     public Task LoadPurchaseInvoiceForEditAsync(PurchaseInvoiceSummary invoice) =>
-        LoadForEditAsync(invoice, PurchaseInvoiceKind.SoldProduct, details => SoldInvoice.Reset(
+        LoadForEditAsync(invoice, PurchaseInvoiceKind.SoldProduct, NewPurchaseInvoiceCommand, details => SoldInvoice.Reset(
             details.Id,
             details.FirmName,
             details.InvoiceDate,
@@ -260,7 +259,7 @@ public sealed class MainViewModel : ObservableObject
                 line.UnitPrice))));
 
     public Task LoadRawPurchaseInvoiceForEditAsync(PurchaseInvoiceSummary invoice) =>
-        LoadForEditAsync(invoice, PurchaseInvoiceKind.RawMaterial, details => RawInvoice.Reset(
+        LoadForEditAsync(invoice, PurchaseInvoiceKind.RawMaterial, NewRawPurchaseInvoiceCommand, details => RawInvoice.Reset(
             details.Id,
             details.FirmName,
             details.InvoiceDate,
@@ -321,23 +320,29 @@ public sealed class MainViewModel : ObservableObject
         return saved;
     }
 
-    private async Task LoadForEditAsync(PurchaseInvoiceSummary invoice, PurchaseInvoiceKind kind, Action<PurchaseInvoiceDetails> load)
+    /// <summary>
+    /// An invoice that does not load leaves a new one in the editor, never the one before.
+    /// </summary>
+    private async Task LoadForEditAsync(PurchaseInvoiceSummary invoice, PurchaseInvoiceKind kind, ICommand reset, Action<PurchaseInvoiceDetails> load)
     {
         var details = await LoadPurchaseInvoiceDetailsForViewAsync(invoice, kind);
-        if (details is not null)
+        if (details is null)
         {
-            load(details);
+            reset.Execute(null);
+            return;
         }
+
+        load(details);
     }
 
     private async Task DeleteAsync(PurchaseInvoiceSummary invoice, PurchaseInvoiceKind kind, Func<bool> isEditing, ICommand reset)
     {
-        await RunBusyAsync("Faktura silinmedi", async () =>
+        var deleted = await RunBusyAsync("Faktura silinmedi", async () =>
         {
             await _purchaseInvoiceRepository.DeleteInvoiceAsync(invoice.Id, CancellationToken.None);
             await ReloadInvoicesAsync(kind);
         });
-        if (isEditing())
+        if (deleted && isEditing())
         {
             reset.Execute(null);
         }
@@ -356,7 +361,6 @@ public sealed class MainViewModel : ObservableObject
         {
             Replace(RecentRawPurchaseInvoices, invoices);
             RawPurchaseInvoicesTotalText = total;
-            Replace(RawMaterialNames, await _purchaseInvoiceRepository.LoadRawMaterialNamesAsync(CancellationToken.None));
         }
     }
 

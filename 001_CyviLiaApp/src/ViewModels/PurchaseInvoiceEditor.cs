@@ -62,6 +62,12 @@ public sealed class PurchaseInvoiceEditor<TLine> : ObservableObject
         OnPropertyChanged(nameof(Id));
         FirmName = firm;
         InvoiceDate = date;
+        // Clearing raises no removal of the old lines, so they are let go here.
+        foreach (var line in Lines)
+        {
+            line.PropertyChanged -= OnLineChanged;
+        }
+
         Lines.Clear();
         foreach (var line in lines)
         {

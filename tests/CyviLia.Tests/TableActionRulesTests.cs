@@ -48,8 +48,31 @@ public class TableActionRulesTests
         Assert.Equal([(2m, false), (1m, true)], rows.Orders.Select(row => (row.Quantity, row.IsRefunded)));
         Assert.Equal(rows.Orders.Select(row => row.OrderId), part.AdjustedOrderIds);
         Assert.Equal(16m, rows.Table.RemainingAmount);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => host.Tables.GiftOrderAsync(part.AdjustedOrderIds[1], 1m, default));
         Assert.True((await host.Tables.RefundOrderAsync(order.OrderId, 2m, default)).TicketClosed);
         Assert.Equal("Bos", host.TableStatus(host.Table1));
+    }
+
+    [Fact]
+    public async Task AfterAPaymentARefundOrACancelKeepsTheTicketAndPayingHandsTheMoneyBack()
+    {
+        await using var host = new AgentHost();
+        var (refunded, cancelled) = (await host.OrderAsync(1m), await host.OrderAsync(1m, host.Table2));
+        int[] tickets = [refunded.TicketId, cancelled.TicketId];
+        foreach (var ticket in tickets)
+        {
+            await host.Tables.PayTicketAsync(ticket, host.Cash, 3m, default);
+        }
+
+        await host.Tables.RefundOrderAsync(refunded.OrderId, 1m, default);
+        Assert.False((await host.Orders.CancelOrderAsync(cancelled.OrderId, host.WaiterId, default)).TicketDeleted);
+        foreach (var ticket in tickets)
+        {
+            Assert.Equal(new TablePaymentResult(ticket, -3m, 0m, true), await host.Tables.PayTicketAsync(ticket, host.Cash, null, default));
+        }
+
+        Assert.Equal((4, 0m, 0m), (host.Db.Scalar<int>("SELECT COUNT(*) FROM Payments"), host.Db.Scalar<decimal>("SELECT SUM(Amount) FROM Payments"),
+            host.Db.Scalar<decimal>("SELECT SUM(RemainingAmount) FROM Tickets")));
     }
 
     [Fact]

@@ -25,7 +25,7 @@ public sealed class MobileReportService(ISambaSettingsService settingsService) :
 FROM Tickets t WHERE {InRange};", static r => (r.GetInt32(0), r.GetInt32(1), r.GetDecimal(2)), Range(startDate, endDateExclusive)))[0];
         var sales = await db.QueryAsync($@"SELECT COALESCE(mi.GroupCode, N''), {Sales}
 FROM {OrdersOfTickets} LEFT JOIN MenuItems mi ON mi.Id = o.MenuItemId
-WHERE {InRange} AND {SambaTicketSql.ActiveOrderPredicate("o")} AND o.CalculatePrice = 1
+WHERE {InRange} AND {SambaTicketSql.ActiveOrderPredicate("o")}
 GROUP BY mi.GroupCode
 ORDER BY mi.GroupCode;", static r => new MobileReportAmountRow(r.GetString(0), r.GetDecimal(1), null), Range(startDate, endDateExclusive));
         var payments = await LoadPaymentsAsync(db, startDate, endDateExclusive);

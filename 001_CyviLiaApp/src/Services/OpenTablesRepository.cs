@@ -177,19 +177,7 @@ UPDATE Tickets SET LastUpdateTime = @now WHERE Id = @id;
             await SetEntityStatesAsync(connection, transaction, targetEntityId, source.States, now, cancellationToken);
         }
 
-        command.CommandText = $"""
-SELECT COUNT(*)
-FROM TicketEntities te
-JOIN Tickets t ON t.Id = te.Ticket_Id
-WHERE te.EntityId = @sourceId AND {SambaTicketSql.VisibleOpenTicketPredicate("t")};
-""";
-        command.Parameters.Add("@sourceId", SqlDbType.Int).Value = source.EntityId;
-        if (Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken)) == 0)
-        {
-            var available = await SambaEntityStatusSql.ReadAvailableStatusNameAsync(connection, transaction, cancellationToken);
-            await SetEntityStatesAsync(connection, transaction, source.EntityId, SambaEntityStatus.BuildStateJson(available, now), now, cancellationToken);
-        }
-
+        await FreeTablesAsync(connection, transaction, [source.EntityId], now, cancellationToken);
         await transaction.CommitAsync(cancellationToken);
     }
 
@@ -266,7 +254,29 @@ ORDER BY t.Id DESC;
     private Task<List<(int EntityId, OpenTableRow Row)>> LoadWaiterTicketsAsync(int userId, CancellationToken cancellationToken) =>
         LoadTicketsAsync($"AND {CreatedUserNameSql("t")} = (SELECT Name FROM Users WHERE Id = @id)", userId, cancellationToken);
 
-    private static async Task SetEntityStatesAsync(
+    /// <summary>
+    /// The tables that no visible open ticket holds go back to the available state.
+    /// </summary>
+    internal static async Task FreeTablesAsync(SqlConnection connection, SqlTransaction transaction, IEnumerable<int> entityIds, DateTime now, CancellationToken cancellationToken)
+    {
+        var available = SambaEntityStatus.BuildStateJson(await SambaEntityStatusSql.ReadAvailableStatusNameAsync(connection, transaction, cancellationToken), now);
+        foreach (var entityId in entityIds)
+        {
+            await using var command = new SqlCommand($"""
+SELECT COUNT(*)
+FROM TicketEntities te
+JOIN Tickets t ON t.Id = te.Ticket_Id
+WHERE te.EntityId = @id AND {SambaTicketSql.VisibleOpenTicketPredicate("t")};
+""", connection, transaction);
+            command.Parameters.Add("@id", SqlDbType.Int).Value = entityId;
+            if (Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken)) == 0)
+            {
+                await SetEntityStatesAsync(connection, transaction, entityId, available, now, cancellationToken);
+            }
+        }
+    }
+
+    internal static async Task SetEntityStatesAsync(
         SqlConnection connection,
         SqlTransaction transaction,
         int entityId,

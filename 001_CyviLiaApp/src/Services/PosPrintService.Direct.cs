@@ -128,24 +128,23 @@ ORDER BY o.Id;
             string.Empty, Bool(reader, 14), Bool(reader, 15), Text(reader, 16), Text(reader, 17), Text(reader, 18), Text(reader, 19), []), cancellationToken))
             .Where(order => orderIds.Count == 0 || orderIds.Contains(order.Id))
             .ToList();
-        var user = userName ?? orders.FirstOrDefault()?.CreatingUserName ?? string.Empty;
-        var ticket = (await ReadAsync(connection, null, """
+        var ticket = (await ReadAsync(connection, null, $"""
 SELECT t.Id, t.TicketNumber, t.Date, t.LastOrderDate, t.LastUpdateTime, t.Note, t.DepartmentId, d.Name, t.TerminalId, tm.Name,
-    t.TicketTypeId, tt.Name, t.TotalAmount, t.RemainingAmount
+    t.TicketTypeId, tt.Name, t.TotalAmount, t.RemainingAmount, {OpenTablesRepository.CreatedUserNameSql("t")}
 FROM Tickets t
 LEFT JOIN Departments d ON d.Id = t.DepartmentId
 LEFT JOIN Terminals tm ON tm.Id = t.TerminalId
 LEFT JOIN TicketTypes tt ON tt.Id = t.TicketTypeId
 WHERE t.Id = @ticketId;
 """, ticketParameter, reader => new DirectKitchenTicket(Int(reader, 0), Text(reader, 1), Date(reader, 2), Date(reader, 3), Date(reader, 4), Text(reader, 5),
-            user, Int(reader, 6), Text(reader, 7), Int(reader, 8), Text(reader, 9), Int(reader, 10), Text(reader, 11), Dec(reader, 12), Dec(reader, 13), [], []),
+            userName ?? Text(reader, 14), Int(reader, 6), Text(reader, 7), Int(reader, 8), Text(reader, 9), Int(reader, 10), Text(reader, 11), Dec(reader, 12), Dec(reader, 13), [], []),
             cancellationToken)).FirstOrDefault() ?? throw new InvalidOperationException("Adisyon tapilmadi.");
-        var entities = await ReadAsync(connection, null, """
+        var entities = await ReadAsync(connection, null, $"""
 SELECT te.EntityTypeId, te.EntityId, te.AccountId, te.AccountTypeId, te.EntityName, et.Name
 FROM TicketEntities te
 LEFT JOIN EntityTypes et ON et.Id = te.EntityTypeId
 WHERE te.Ticket_Id = @ticketId
-ORDER BY te.Id;
+ORDER BY CASE WHEN {OpenTablesRepository.TableTypePredicate("et")} THEN 0 ELSE 1 END, te.Id;
 """, ticketParameter, reader => new DirectKitchenEntity(Int(reader, 0), Int(reader, 1), Int(reader, 2), Int(reader, 3), Text(reader, 4),
             new Dictionary<string, string>(), null, Text(reader, 5)), cancellationToken);
         var maps = await LoadMapsAsync(connection, printJob.Id, cancellationToken);
@@ -240,7 +239,7 @@ ORDER BY te.Id;
             "NAME" => order.MenuItemName,
             "PORTION" => order.PortionName,
             "PRICE" => order.Price.ToString("0.00"),
-            "TOTAL PRICE" => (order.Price * order.Quantity).ToString("0.00"),
+            "TOTAL PRICE" => (order.CalculatePrice ? order.Price * order.Quantity : 0m).ToString("0.00"),
             _ => null
         })));
         var content = Fill(sections.GetValueOrDefault("LAYOUT") ?? [], tag => tag == "ORDERS" ? orders : null);
@@ -308,7 +307,7 @@ ORDER BY te.Id;
             await process.WaitForExitAsync(cancellationToken);
             await output;
             // The bridge writes the whole exception; its first line carries the reason.
-            return new DirectPrintResult(process.ExitCode == 0, process.ExitCode, error.Trim().Split('\n')[0].Trim());
+            return new DirectPrintResult(process.ExitCode == 0, error.Trim().Split('\n')[0].Trim());
         }
         finally
         {

@@ -109,36 +109,27 @@ public sealed partial class PosPrintService : IPosPrintService
                 }
             }
 
-            var states = await ReadAsync(connection, transaction, $"""
+            var states = (await ReadAsync(connection, transaction, $"""
 SELECT v.Id, v.EntityId, v.EntityStates
 FROM EntityStateValues v
 JOIN TicketEntities te ON te.EntityId = v.EntityId
 JOIN EntityTypes tableType ON tableType.Id = te.EntityTypeId
 WHERE te.Ticket_Id = @ticketId AND {OpenTablesRepository.TableTypePredicate("tableType")};
 """, parameters => parameters.Add("@ticketId", System.Data.SqlDbType.Int).Value = ticketId,
-                reader => (Id: Int(reader, 0), EntityId: Int(reader, 1), Status: SambaEntityStatus.Parse(Text(reader, 2)).Name), cancellationToken);
-            foreach (var state in states.Where(state => locked || SambaEntityStatus.IsBillRequested(state.Status)))
+                reader => (Id: Int(reader, 0), EntityId: Int(reader, 1), Status: SambaEntityStatus.Parse(Text(reader, 2)).Name), cancellationToken))
+                .Where(state => locked || SambaEntityStatus.IsBillRequested(state.Status)).ToList();
+            foreach (var state in states)
             {
-                var status = SambaEntityStatus.BillRequested;
-                if (!locked)
-                {
-                    var occupied = await ReadAsync(connection, transaction, $"""
-SELECT t.Id
-FROM TicketEntities te
-JOIN Tickets t ON t.Id = te.Ticket_Id
-WHERE te.EntityId = @entityId
-  AND {SambaTicketSql.VisibleOpenTicketPredicate("t")};
-""", parameters => parameters.Add("@entityId", System.Data.SqlDbType.Int).Value = state.EntityId, reader => 0, cancellationToken);
-                    status = occupied.Count > 0
-                        ? SambaEntityStatus.NewOrders
-                        : await SambaEntityStatusSql.ReadAvailableStatusNameAsync(connection, transaction, cancellationToken);
-                }
-
                 await using var command = new SqlCommand("UPDATE EntityStateValues SET EntityStates = @states, LastUpdateTime = @now WHERE Id = @id;", connection, transaction);
-                command.Parameters.Add("@states", System.Data.SqlDbType.NVarChar, -1).Value = SambaEntityStatus.BuildStateJson(status, now);
+                command.Parameters.Add("@states", System.Data.SqlDbType.NVarChar, -1).Value = SambaEntityStatus.BuildStateJson(locked ? SambaEntityStatus.BillRequested : SambaEntityStatus.NewOrders, now);
                 command.Parameters.Add("@now", System.Data.SqlDbType.DateTime).Value = now;
                 command.Parameters.Add("@id", System.Data.SqlDbType.Int).Value = state.Id;
                 await command.ExecuteNonQueryAsync(cancellationToken);
+            }
+
+            if (!locked)
+            {
+                await OpenTablesRepository.FreeTablesAsync(connection, transaction, states.Select(state => state.EntityId), now, cancellationToken);
             }
 
             await transaction.CommitAsync(cancellationToken);
@@ -154,5 +145,5 @@ WHERE te.EntityId = @entityId
         }
     }
 
-    private sealed record DirectPrintResult(bool Success, int ExitCode, string Message);
+    private sealed record DirectPrintResult(bool Success, string Message);
 }

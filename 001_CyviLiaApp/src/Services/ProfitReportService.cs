@@ -14,8 +14,8 @@ public sealed class ProfitReportService(ISambaSettingsService settingsService) :
     public async Task<ProfitReport> LoadProfitReportAsync(DateTime startDate, DateTime endDateExclusive, CancellationToken cancellationToken)
     {
         await using var db = await OpenAsync(settingsService, cancellationToken);
-        var unitCosts = (await db.QueryAsync(@"SELECT l.MenuItemId, SUM(l.Quantity * l.UnitPrice), SUM(l.Quantity)
-FROM dbo.CyviLia_PurchaseInvoiceLines l JOIN dbo.CyviLia_PurchaseInvoices i ON i.Id = l.InvoiceId
+        var unitCosts = (await db.QueryAsync($@"SELECT l.MenuItemId, SUM(l.Quantity * l.UnitPrice), SUM(l.Quantity)
+FROM {PurchaseInvoiceRepository.Lines}
 WHERE i.Kind = @kind AND l.MenuItemId IS NOT NULL
 GROUP BY l.MenuItemId;", static r => KeyValuePair.Create(r.GetInt32(0), r.GetDecimal(2) == 0m ? 0m : r.GetDecimal(1) / r.GetDecimal(2)),
             P("@kind", (int)PurchaseInvoiceKind.SoldProduct))).ToDictionary();

@@ -10,7 +10,7 @@ namespace CyviLia.App.Services;
 /// </summary>
 public sealed class PurchaseInvoiceRepository(ISambaSettingsService settingsService) : IPurchaseInvoiceRepository
 {
-    private const string Lines = "dbo.CyviLia_PurchaseInvoiceLines l JOIN dbo.CyviLia_PurchaseInvoices i ON i.Id = l.InvoiceId";
+    internal const string Lines = "dbo.CyviLia_PurchaseInvoiceLines l JOIN dbo.CyviLia_PurchaseInvoices i ON i.Id = l.InvoiceId";
     private const string InRange = "i.Kind = @kind AND (@start IS NULL OR i.InvoiceDate >= @start) AND (@end IS NULL OR i.InvoiceDate < @end)";
 
     public async Task<IReadOnlyList<PurchaseProductOption>> LoadProductsAsync(CancellationToken cancellationToken) =>

@@ -9,12 +9,15 @@ namespace CyviLia.App.Services;
 /// </summary>
 public sealed class SambaMenuRepository(ISambaSettingsService settingsService) : ISambaMenuRepository
 {
-    private const string ItemsQuery = @"SELECT mi.Id, mi.Name, mi.GroupCode, mi.Barcode, mi.Tag, c.Id, c.Name, p.Id, p.Name, pr.Id, pr.Price
+    internal const string DefaultPriceJoin =
+        "LEFT JOIN MenuItemPrices pr ON pr.Id = (SELECT MIN(Id) FROM MenuItemPrices WHERE MenuItemPortionId = p.Id AND (PriceTag IS NULL OR PriceTag = N''))";
+
+    private const string ItemsQuery = $@"SELECT mi.Id, mi.Name, mi.GroupCode, mi.Barcode, mi.Tag, c.Id, c.Name, p.Id, p.Name, pr.Id, pr.Price
 FROM MenuItems mi
 LEFT JOIN ScreenMenuItems s ON s.Id = (SELECT MIN(Id) FROM ScreenMenuItems WHERE MenuItemId = mi.Id)
 LEFT JOIN ScreenMenuCategories c ON c.Id = s.ScreenMenuCategoryId
 LEFT JOIN MenuItemPortions p ON p.MenuItemId = mi.Id
-LEFT JOIN MenuItemPrices pr ON pr.Id = (SELECT MIN(Id) FROM MenuItemPrices WHERE MenuItemPortionId = p.Id AND (PriceTag IS NULL OR PriceTag = N''))
+{DefaultPriceJoin}
 WHERE @id IS NULL OR mi.Id = @id
 ORDER BY mi.Name, mi.Id, p.Id;";
 

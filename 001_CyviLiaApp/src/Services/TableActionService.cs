@@ -56,7 +56,8 @@ public sealed class TableActionService(
     }
 
     /// <summary>
-    /// Without an amount the remaining amount is paid; a ticket with nothing left to pay closes.
+    /// Without an amount the remaining amount is paid (a negative one handed back); a ticket with
+    /// nothing left to pay closes.
     /// </summary>
     public async Task<TablePaymentResult> PayTicketAsync(int ticketId, int paymentTypeId, decimal? amount, CancellationToken cancellationToken)
     {
@@ -77,7 +78,7 @@ public sealed class TableActionService(
         }
 
         var now = DateTime.Now;
-        if (paid > 0)
+        if (paid != 0)
         {
             var user = await SambaOperatorResolver.ResolveAdministratorAsync(db.Connection, db.Transaction!, cancellationToken);
             await db.ExecuteAsync("""
@@ -132,27 +133,17 @@ SELECT CAST(COALESCE((SELECT SUM(o.Price * o.Quantity) FROM Orders o WHERE o.Tic
     }
 
     /// <summary>
-    /// The ticket's tables that hold no other visible open ticket go back to the available state.
+    /// The ticket closes as paid; its tables that hold no other visible open ticket are freed.
     /// </summary>
-    internal static async Task FreeTablesAsync(PosSql db, int ticketId, DateTime now, CancellationToken cancellationToken)
-    {
-        var available = await SambaEntityStatusSql.ReadAvailableStatusNameAsync(db.Connection, db.Transaction!, cancellationToken);
-        await db.ExecuteAsync($"""
-UPDATE EntityStateValues SET EntityStates = @states, LastUpdateTime = @now
-WHERE EntityId IN (
-    SELECT te.EntityId FROM TicketEntities te JOIN EntityTypes et ON et.Id = te.EntityTypeId
-    WHERE te.Ticket_Id = @id AND {OpenTablesRepository.TableTypePredicate("et")})
-  AND NOT EXISTS (
-    SELECT 1 FROM TicketEntities other JOIN Tickets t ON t.Id = other.Ticket_Id
-    WHERE other.EntityId = EntityStateValues.EntityId AND t.Id <> @id AND {SambaTicketSql.VisibleOpenTicketPredicate("t")});
-""", P("@states", SambaEntityStatus.BuildStateJson(available, now)), P("@now", now), P("@id", ticketId));
-    }
-
-    private static async Task CloseAsync(PosSql db, int ticketId, DateTime now, CancellationToken cancellationToken)
+    internal static async Task CloseAsync(PosSql db, int ticketId, DateTime now, CancellationToken cancellationToken)
     {
         await db.ExecuteAsync("UPDATE Tickets SET IsClosed = 1, TicketStates = @states, LastPaymentDate = @now, LastUpdateTime = @now WHERE Id = @id;",
             P("@states", SambaTicketStatus.BuildStateJson(SambaTicketStatus.Paid, now)), P("@now", now), P("@id", ticketId));
-        await FreeTablesAsync(db, ticketId, now, cancellationToken);
+        var tables = await db.QueryAsync($"""
+SELECT te.EntityId FROM TicketEntities te JOIN EntityTypes et ON et.Id = te.EntityTypeId
+WHERE te.Ticket_Id = @id AND {OpenTablesRepository.TableTypePredicate("et")};
+""", static r => r.GetInt32(0), P("@id", ticketId));
+        await OpenTablesRepository.FreeTablesAsync(db.Connection, db.Transaction!, tables, now, cancellationToken);
     }
 
     private async Task RequireOpenAsync(int ticketId, CancellationToken cancellationToken)
@@ -179,6 +170,12 @@ WHERE o.Id = @id AND t.IsClosed = 0;
         if (order.TicketId == 0)
         {
             throw new InvalidOperationException("Sifaris tapilmadi.");
+        }
+
+        if (SambaOrderStateJson.HasState(order.States, SambaOrderStates.StateName, SambaOrderStates.Refund)
+            || SambaOrderStateJson.HasState(order.States, SambaOrderStates.StateName, SambaOrderStates.Gift))
+        {
+            throw new InvalidOperationException("Iade ve ya ikram edilmis sifaris deyisdirile bilmez.");
         }
 
         if (quantity <= 0 || quantity > order.Quantity)

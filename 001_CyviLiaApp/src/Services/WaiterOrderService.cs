@@ -43,15 +43,11 @@ INSERT INTO Tickets (TicketVersion, TicketNumber, Date, LastOrderDate, LastPayme
 VALUES (@now, @number, @now, @now, @now, @now, @user, 0, 0, 0, 0, @department, @type, N'', @states, 0, 0, 1);
 """, P("@now", now), P("@number", number > 0 ? number.ToString() : null), P("@user", item.User), P("@department", department.Id), P("@type", department.TypeId ?? 0),
             P("@states", SambaTicketStatus.BuildStateJson(SambaTicketStatus.Unpaid, now)));
-        var tableParameters = () => new[] { P("@id", entityId), P("@now", now), P("@states", SambaEntityStatus.BuildStateJson(SambaEntityStatus.NewOrders, now)) };
         await db.ExecuteAsync("""
 UPDATE Tickets SET TicketNumber = COALESCE(TicketNumber, CAST(Id AS nvarchar(50))) WHERE Id = @ticket;
 INSERT INTO TicketEntities (Ticket_Id, EntityTypeId, EntityId, EntityName, AccountId, AccountTypeId) VALUES (@ticket, @type, @id, @name, 0, 0);
 """, P("@ticket", ticketId), P("@type", table.TypeId), P("@id", entityId), P("@name", table.Name));
-        if (await db.ExecuteAsync("UPDATE EntityStateValues SET EntityStates = @states, LastUpdateTime = @now WHERE EntityId = @id;", tableParameters()) == 0)
-        {
-            await db.ExecuteAsync("INSERT INTO EntityStateValues (EntityId, LastUpdateTime, EntityStates) VALUES (@id, @now, @states);", tableParameters());
-        }
+        await OpenTablesRepository.SetEntityStatesAsync(db.Connection, db.Transaction!, entityId, SambaEntityStatus.BuildStateJson(SambaEntityStatus.NewOrders, now), now, cancellationToken);
 
         return await AddAsync(db, ticketId, true, draft, item, now, cancellationToken);
     }
@@ -60,7 +56,7 @@ INSERT INTO TicketEntities (Ticket_Id, EntityTypeId, EntityId, EntityName, Accou
     {
         await using var db = await OpenAsync(settingsService, cancellationToken, true);
         var item = await CheckDraftAsync(db, draft);
-        var ticket = await db.QueryAsync("SELECT IsClosed, IsLocked FROM Tickets WHERE Id = @id;", static r => (Closed: r.GetBoolean(0), Locked: Value<bool>(r, 1) == true), P("@id", ticketId));
+        var ticket = await db.QueryAsync("SELECT IsClosed, TicketStates FROM Tickets WHERE Id = @id;", static r => (Closed: r.GetBoolean(0), Locked: SambaTicketStatus.IsLocked(Text(r, 1))), P("@id", ticketId));
         if (ticket.Count == 0)
         {
             throw new ArgumentException("Hesab tapilmadi.");
@@ -87,17 +83,18 @@ INSERT INTO TicketEntities (Ticket_Id, EntityTypeId, EntityId, EntityName, Accou
 
         var now = DateTime.Now;
         await db.ExecuteAsync("DELETE FROM Orders WHERE Id = @id;", P("@id", orderId));
-        var deleted = (await db.QueryAsync("SELECT COUNT(*) FROM Orders WHERE TicketId = @id;", static r => r.GetInt32(0), P("@id", order.TicketId)))[0] == 0;
-        var totals = (Total: 0m, Remaining: 0m, Orders: 0);
-        if (deleted)
+        var deleted = (await db.QueryAsync("SELECT (SELECT COUNT(*) FROM Orders WHERE TicketId = @id) + (SELECT COUNT(*) FROM Payments WHERE TicketId = @id);",
+            static r => r.GetInt32(0), P("@id", order.TicketId)))[0] == 0;
+        var totals = await TableActionService.UpdateTotalsAsync(db, order.TicketId, now);
+        if (totals.Remaining == 0 && totals.Orders == 0)
         {
-            // A ticket left without orders goes with its entity rows; its table is freed.
-            await TableActionService.FreeTablesAsync(db, order.TicketId, now, cancellationToken);
-            await db.ExecuteAsync("DELETE FROM TicketEntities WHERE Ticket_Id = @id; DELETE FROM Tickets WHERE Id = @id;", P("@id", order.TicketId));
-        }
-        else
-        {
-            totals = await TableActionService.UpdateTotalsAsync(db, order.TicketId, now);
+            // A ticket left with nothing to pay closes as after a refund, freeing its table; one left
+            // without orders or payments goes with its entity rows.
+            await TableActionService.CloseAsync(db, order.TicketId, now, cancellationToken);
+            if (deleted)
+            {
+                await db.ExecuteAsync("DELETE FROM TicketEntities WHERE Ticket_Id = @id; DELETE FROM Tickets WHERE Id = @id;", P("@id", order.TicketId));
+            }
         }
 
         await db.CommitAsync();
@@ -155,11 +152,11 @@ WHERE TicketId = @ticket AND COALESCE(Locked, 0) = 0 AND Id IN ({string.Join(", 
         }
 
         var user = await TableActionService.UserNameAsync(db, draft.UserId) ?? throw new ArgumentException("Istifadeci tapilmadi.");
-        var item = (await db.QueryAsync("""
+        var item = (await db.QueryAsync($"""
 SELECT COALESCE(mi.Name, N''), p.Name, COALESCE(pr.Price, 0)
 FROM MenuItems mi
 LEFT JOIN MenuItemPortions p ON p.MenuItemId = mi.Id AND p.Id = @portion
-LEFT JOIN MenuItemPrices pr ON pr.Id = (SELECT MIN(Id) FROM MenuItemPrices WHERE MenuItemPortionId = p.Id AND (PriceTag IS NULL OR PriceTag = N''))
+{SambaMenuRepository.DefaultPriceJoin}
 WHERE mi.Id = @item;
 """, static r => (Name: r.GetString(0), Portion: r.IsDBNull(1) ? null : r.GetString(1), Price: r.GetDecimal(2)), P("@portion", draft.PortionId), P("@item", draft.MenuItemId)))
             .FirstOrDefault();

@@ -18,7 +18,9 @@ public sealed class PosDatabase : IDisposable
         Folder = Directory.CreateTempSubdirectory("posdb-").FullName;
         _server = SqlServerStandIn.Start(Path.Combine(Folder, "pos.db"));
         var settingsPath = Path.Combine(Folder, "SambaSettings.txt");
-        File.WriteAllText(settingsPath, $"<SambaSettings><ConnectionString>{System.Security.SecurityElement.Escape(_server.ConnectionString)}</ConnectionString></SambaSettings>");
+        // The connection string in the form the POS writes it (and the README gives it): no Encrypt,
+        // no TrustServerCertificate.
+        File.WriteAllText(settingsPath, $"<SambaSettings><ConnectionString>Data Source=127.0.0.1,{_server.Port};Initial Catalog=SambaPOS5;User ID=sa;Password=x</ConnectionString></SambaSettings>");
         Settings = new SambaSettingsService(settingsPath);
     }
 

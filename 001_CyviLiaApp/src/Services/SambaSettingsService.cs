@@ -54,7 +54,7 @@ public sealed class SambaSettingsService : ISambaSettingsService
         // The server certificate is always trusted, while an Encrypt value already in the file is
         // left untouched and only a missing one is set to false.
         serverBuilder["TrustServerCertificate"] = true;
-        if (!serverBuilder.ContainsKey("Encrypt"))
+        if (!serverBuilder.ShouldSerialize("Encrypt"))
         {
             serverBuilder["Encrypt"] = false;
         }

@@ -628,7 +628,11 @@ public partial class MainWindow : Window
             _viewModel.RecentPurchaseInvoices,
             () => _viewModel.PurchaseInvoicesTotalText,
             async invoice => await ShowPurchaseInvoiceViewAsync(invoice, PurchaseInvoiceKind.SoldProduct),
-            async invoice => await _viewModel.LoadPurchaseInvoiceForEditAsync(invoice),
+            async invoice =>
+            {
+                await _viewModel.LoadPurchaseInvoiceForEditAsync(invoice);
+                ShowSoldPurchaseInvoiceEditorDialog();
+            },
             DeletePurchaseInvoiceWithConfirmationAsync)
         {
             Owner = this
@@ -727,7 +731,11 @@ public partial class MainWindow : Window
             _viewModel.RecentRawPurchaseInvoices,
             () => _viewModel.RawPurchaseInvoicesTotalText,
             async invoice => await ShowPurchaseInvoiceViewAsync(invoice, PurchaseInvoiceKind.RawMaterial),
-            async invoice => await _viewModel.LoadRawPurchaseInvoiceForEditAsync(invoice),
+            async invoice =>
+            {
+                await _viewModel.LoadRawPurchaseInvoiceForEditAsync(invoice);
+                ShowRawPurchaseInvoiceEditorDialog();
+            },
             DeleteRawPurchaseInvoiceWithConfirmationAsync)
         {
             Owner = this
@@ -903,6 +911,12 @@ public partial class MainWindow : Window
         _agentAccessUnlocked = false;
         _pendingAgentAccessTarget = null;
         HideAgentAccessLock();
+        // An agent section left showing goes back to the section the window opens with, so the
+        // next visit to it asks for the PIN.
+        if (_viewModel.IsMobileAgentView || _viewModel.IsWaiterAgentView)
+        {
+            _viewModel.CurrentSection = MainViewSection.NewProduct;
+        }
     }
 
     private void ShowAgentAccessLock()

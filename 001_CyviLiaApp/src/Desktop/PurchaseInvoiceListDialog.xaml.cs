@@ -42,7 +42,7 @@ public partial class PurchaseInvoiceListDialog : Window
     }
 
     /// <summary>
-    /// The invoice is loaded into the main window's editor, so the list closes.
+    /// The invoice opens in the editor; the list closes once the editor is done.
     /// </summary>
     private async void OnEditClick(object sender, RoutedEventArgs e)
     {

@@ -77,6 +77,20 @@ public class PosPrintServiceTests
     }
 
     [Fact]
+    public async Task AClosedTicketWhoseOrdersWereRefundedStillPrintsItsBillButNothingInTheKitchen()
+    {
+        using var pos = Pos.Create();
+        pos.Db.Execute("UPDATE Orders SET OrderStates = @states", new { states = SambaOrderStateJson.SetState(null, SambaOrderStates.StateName, SambaOrderStates.Refund, DateTime.Now) });
+        pos.Db.Execute("UPDATE Tickets SET IsClosed = 1, TotalAmount = 0, RemainingAmount = 0");
+
+        await pos.Service.PrintTicketAsync(pos.TicketId, CancellationToken.None);
+        await pos.Service.PrintKitchenOrdersAsync(pos.TicketId, "Rauf", [pos.Kebab], CancellationToken.None);
+
+        Assert.Equal(["<T>HESAB 105", "<F>=", "<J00>Cem|0.00"], pos.Folder.PrintedLines("Kassa"));
+        Assert.Empty(pos.Folder.PrintedLines("Metbex"));
+    }
+
+    [Fact]
     public async Task ReportTextPrintsOnTheBillPrinterAtItsWidth()
     {
         using var pos = Pos.Create();

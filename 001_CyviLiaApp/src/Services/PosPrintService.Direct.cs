@@ -156,7 +156,9 @@ ORDER BY CASE WHEN {OpenTablesRepository.TableTypePredicate("et")} THEN 0 ELSE 1
 
     /// <summary>
     /// One task per map that fits the ticket, with the orders it routes: a map routes an order
-    /// when its group code ("*" or empty for any) and menu item (0 for any) match.
+    /// when its group code ("*" or empty for any) and menu item (0 for any) match. A whole-ticket
+    /// print (WhatToPrint 0) of a ticket with no live order still prints its header and totals on
+    /// the first map that fits it.
     /// </summary>
     private static IEnumerable<DirectKitchenPrintTask> BuildTasks(DirectKitchenPrintPlan plan)
     {
@@ -176,8 +178,10 @@ ORDER BY CASE WHEN {OpenTablesRepository.TableTypePredicate("et")} THEN 0 ELSE 1
             }
         }
 
-        return accumulators
-            .Where(accumulator => accumulator.Orders.Count > 0)
+        var printed = plan.Orders.Count == 0 && plan.PrintJob.WhatToPrint == 0
+            ? accumulators.Take(1)
+            : accumulators.Where(accumulator => accumulator.Orders.Count > 0);
+        return printed
             .Select(accumulator => new DirectKitchenPrintTask(accumulator.Map, accumulator.Map.Template, accumulator.Orders));
     }
 

@@ -46,6 +46,8 @@ public sealed class AdministrationRepositoryTests
         Assert.False((await repository.LoadWorkPeriodStatusAsync(default)).IsOpen);
         var started = await repository.StartWorkPeriodAsync(default);
         await Assert.ThrowsAsync<InvalidOperationException>(() => repository.StartWorkPeriodAsync(default));
+        // SQL Server datetime keeps about 3 ms, so the end is taken clearly later than the start.
+        await Task.Delay(20);
         var ended = await repository.EndWorkPeriodAsync(default);
         await Assert.ThrowsAsync<InvalidOperationException>(() => repository.EndWorkPeriodAsync(default));
 

@@ -85,6 +85,8 @@ public class MainViewModelTests
     [Fact]
     public async Task InvoicesOfBothKindsAreSavedListedEditedViewedAndDeleted()
     {
+        // A comma-decimal culture, where a dot typed as the decimal point must not become a group separator.
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
         await using var host = new AgentHost();
         var notifications = new Notifications();
         var viewModel = Create(host, notifications);
@@ -95,7 +97,7 @@ public class MainViewModelTests
         Assert.False(await viewModel.SavePurchaseInvoiceAsync());
         Assert.Contains("1. setir", notifications.Shown[^1].Message);
         var line = viewModel.SoldInvoice.Lines[0];
-        (line.SelectedProduct, line.QuantityText, line.UnitPriceText, viewModel.SoldInvoice.FirmName) = (viewModel.PurchaseProductOptions[0], "2", "5", "Firma");
+        (line.SelectedProduct, line.QuantityText, line.UnitPriceText, viewModel.SoldInvoice.FirmName) = (viewModel.PurchaseProductOptions[0], "4", "2.50", "Firma");
         Assert.True(await viewModel.SavePurchaseInvoiceAsync());
         viewModel.NewRawPurchaseInvoiceCommand.Execute(null);
         (viewModel.RawInvoice.FirmName, viewModel.RawInvoice.InvoiceDate) = ("Firma", DateTime.Now);

@@ -53,6 +53,11 @@ public class PosPrintServiceTests
         Assert.Equal(["<T>METBEX Rauf", "Masa: Masa 5", "- 1 Kebab"], pos.Folder.PrintedLines("Metbex"));
         Assert.Equal(["BAR Masa 5", "2x Cay Normal"], pos.Folder.PrintedLines("Bar"));
         Assert.Empty(pos.Folder.PrintedLines("Kassa"));
+
+        await using var connection = new Microsoft.Data.SqlClient.SqlConnection(pos.Db.Settings.Read().ConnectionString);
+        await connection.OpenAsync();
+        Assert.True(await pos.Service.EnsureKitchenPrintQueueAsync(connection, "Metbex", CancellationToken.None));
+        Assert.Equal(1, pos.Db.Scalar<int>("SELECT COUNT(*) FROM OM_PrintJob WHERE PrintJobName = 'Metbex'"));
     }
 
     [Fact]

@@ -56,6 +56,29 @@ public class RealtimeNotifierTests
     }
 
     [Fact]
+    public async Task TheListenerReachesALaterPortWhenTheFirstIsDead()
+    {
+        await using var server = await MessageServerStandIn.StartAsync(8080);
+        var notifier = new SambaRealtimeNotifier(new MobileRealtimeHub());
+
+        await notifier.StartListeningAsync(CancellationToken.None);
+        await WaitUntil(() => server.ConnectedClientCount >= 1);
+        await notifier.StopListeningAsync();
+    }
+
+    [Fact]
+    public async Task APhoneGoneDuringTheGreetingLeavesTheFeed()
+    {
+        var hub = new MobileRealtimeHub();
+        await using var feed = await StartFeedAsync(hub);
+        using var phone = new ClientWebSocket();
+
+        await phone.ConnectAsync(new Uri($"ws://127.0.0.1:{feed.Urls.First().Split(':').Last()}/gone"), CancellationToken.None);
+
+        await WaitUntil(() => hub.ConnectedRealtimeClientCount == 0);
+    }
+
+    [Fact]
     public async Task RequiredMessageFailsWithThePortsTriedWhenNoServerAnswers()
     {
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new SambaRealtimeNotifier().SendActionMessageAsync("x", CancellationToken.None));
@@ -72,6 +95,8 @@ public class RealtimeNotifierTests
         var app = builder.Build();
         app.UseWebSockets();
         app.Map("/feed", context => hub.AcceptClientAsync(context, context.RequestAborted));
+        // A request whose phone is already gone.
+        app.Map("/gone", context => hub.AcceptClientAsync(context, new CancellationToken(true)));
         await app.StartAsync();
         return app;
     }

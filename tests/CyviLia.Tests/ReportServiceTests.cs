@@ -85,6 +85,9 @@ public sealed class ReportServiceTests
         Assert.Equal([new("Kart", 1, 3m), new("Nagd", 2, 28m)], report.Rows);
         Assert.Equal(31m, report.TotalAmount);
         Printed(FormatCash(report, Day, Day, 32), "  1 odenis", "  2 odenis", "28.00", "31.00");
+        // A name that leaves room for exactly one space still gets its amount.
+        var name = new string('K', 32 - 1 - 3m.ToString("0.00").Length);
+        Printed(FormatCash(report with { Rows = [new(name, 1, 3m)] }, Day, Day, 32), name + " " + 3m.ToString("0.00"));
     }
 
     [Fact]

@@ -154,7 +154,14 @@ public sealed class AgentUpdateService : IDisposable
         }
         finally
         {
-            _checkLock.Release();
+            try
+            {
+                _checkLock.Release();
+            }
+            catch (ObjectDisposedException)
+            {
+                // Dispose ran while this check was under way.
+            }
         }
     }
 
@@ -341,7 +348,7 @@ public sealed class AgentUpdateService : IDisposable
         {
             yield return Path.Combine(AppContext.BaseDirectory, "agent-updater-settings.json");
 
-            var programData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             if (!string.IsNullOrWhiteSpace(programData))
             {
                 yield return Path.Combine(programData, "SelviRo", "RestoranMenyu", "agent-updater-settings.json");

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
@@ -15,6 +16,7 @@ public sealed class MobileRealtimeHub : IMobileRealtimeHub
     /// </summary>
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly ConcurrentDictionary<Guid, WebSocket> _clients = new();
+    private readonly ConditionalWeakTable<WebSocket, SemaphoreSlim> _sendLocks = new();
     private long _sequence;
 
     public event EventHandler? ClientCountChanged;
@@ -37,13 +39,13 @@ public sealed class MobileRealtimeHub : IMobileRealtimeHub
         _clients[clientId] = socket;
         ClientCountChanged?.Invoke(this, EventArgs.Empty);
 
-        // Each greeting takes its own sequence number from the shared counter, so any one client
-        // sees gaps between the numbers it receives.
-        await SendAsync(socket, CreateEnvelope(new MobileRealtimeEvent("connected")), cancellationToken);
-
         var buffer = new byte[1024];
         try
         {
+            // Each greeting takes its own sequence number from the shared counter, so any one client
+            // sees gaps between the numbers it receives. A greeting that fails ends the client below.
+            await SendAsync(socket, CreateEnvelope(new MobileRealtimeEvent("connected")), cancellationToken);
+
             // Incoming data is read and discarded. The loop only exists to notice a close frame, a
             // dropped connection or cancellation.
             while (!cancellationToken.IsCancellationRequested && socket.State == WebSocketState.Open)
@@ -62,7 +64,7 @@ public sealed class MobileRealtimeHub : IMobileRealtimeHub
         finally
         {
             // The count event fires only when this call did the removal. If a failed broadcast
-            // already removed the client, the event does not fire again here.
+            // already removed the client, it fired the event and it does not fire again here.
             if (_clients.TryRemove(clientId, out _))
             {
                 ClientCountChanged?.Invoke(this, EventArgs.Empty);
@@ -110,7 +112,7 @@ public sealed class MobileRealtimeHub : IMobileRealtimeHub
             // to send to it.
             if (socket.State != WebSocketState.Open)
             {
-                _clients.TryRemove(clientId, out _);
+                RemoveClient(clientId);
                 return;
             }
 
@@ -118,14 +120,33 @@ public sealed class MobileRealtimeHub : IMobileRealtimeHub
         }
         catch
         {
-            _clients.TryRemove(clientId, out _);
+            RemoveClient(clientId);
         }
     }
 
-    private static Task SendAsync(WebSocket socket, object envelope, CancellationToken cancellationToken)
+    private void RemoveClient(Guid clientId)
+    {
+        if (_clients.TryRemove(clientId, out _))
+        {
+            ClientCountChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    private async Task SendAsync(WebSocket socket, object envelope, CancellationToken cancellationToken)
     {
         var payload = JsonSerializer.Serialize(envelope, JsonOptions);
         var bytes = Encoding.UTF8.GetBytes(payload);
-        return socket.SendAsync(bytes, WebSocketMessageType.Text, true, cancellationToken);
+        // A WebSocket allows one send at a time, so the greeting and overlapping broadcasts to the
+        // same client wait for each other.
+        var sendLock = _sendLocks.GetValue(socket, _ => new SemaphoreSlim(1, 1));
+        await sendLock.WaitAsync(cancellationToken);
+        try
+        {
+            await socket.SendAsync(bytes, WebSocketMessageType.Text, true, cancellationToken);
+        }
+        finally
+        {
+            sendLock.Release();
+        }
     }
 }

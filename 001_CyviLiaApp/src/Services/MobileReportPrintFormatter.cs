@@ -189,7 +189,7 @@ public static class MobileReportPrintFormatter
 
         // If the two columns plus one space don't fit, only the left text is printed and the right
         // value is not shown.
-        if (left.Length + right.Length + 1 >= width)
+        if (left.Length + right.Length + 1 > width)
         {
             return left;
         }

@@ -67,8 +67,8 @@ VALUES
             command.Parameters.Add("@performed", System.Data.SqlDbType.Bit).Value = false;
             command.Parameters.Add("@printJobName", System.Data.SqlDbType.NVarChar, 255).Value = printJobName;
 
-            object? identity = await command.ExecuteScalarAsync(cancellationToken);
-            return identity != null;
+            var inserted = await command.ExecuteNonQueryAsync(cancellationToken);
+            return inserted > 0;
         }
     }
 }

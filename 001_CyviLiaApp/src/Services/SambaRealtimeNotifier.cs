@@ -61,10 +61,12 @@ namespace CyviLia.App.Services
                 }
 
                 _listenerCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                var listenerToken = _listenerCancellation.Token;
                 // The loop runs on the thread pool with no token on Task.Run itself, so a
                 // cancelled caller token cannot stop the task from being scheduled. Cancellation
-                // reaches the loop only through the linked token.
-                _listenerTask = Task.Run(() => RunMessageServerListenerAsync(_listenerCancellation.Token), CancellationToken.None);
+                // reaches the loop only through the linked token, taken here so that a stop or a
+                // new start before the loop begins cannot swap it.
+                _listenerTask = Task.Run(() => RunMessageServerListenerAsync(listenerToken), CancellationToken.None);
             }
 
             return Task.CompletedTask;
@@ -221,8 +223,10 @@ namespace CyviLia.App.Services
                     await SendMessageServerMessageRequiredAsync(port, rawMessage, cancellationToken);
                     return;
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
+                    // A port that timed out is an error like any other; only the caller's own
+                    // cancellation ends the loop.
                     errors.Add($"{port}: {ex.Message}");
                 }
             }
@@ -295,7 +299,15 @@ namespace CyviLia.App.Services
 
                 if (!listener.IsConnected)
                 {
-                    await listener.ConnectAsync(cancellationToken);
+                    try
+                    {
+                        await listener.ConnectAsync(cancellationToken);
+                    }
+                    catch (Exception) when (!cancellationToken.IsCancellationRequested)
+                    {
+                        // A dead port must not keep the later ports from getting their listener;
+                        // it is tried again on the next refresh.
+                    }
                 }
             }
         }

@@ -46,9 +46,11 @@ public sealed class TableActivityPushNotificationService : ITableActivityPushNot
         _activitySince = DateTime.Now;
         _seenEvents.Clear();
         _cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        var workerToken = _cancellation.Token;
         // CancellationToken.None lets the worker start even if the caller's token is already
-        // cancelled. The linked token then ends the loop right away.
-        _worker = Task.Run(() => RunAsync(_cancellation.Token), CancellationToken.None);
+        // cancelled. The linked token then ends the loop right away. It is taken here, so a stop or
+        // a new start before the worker begins cannot swap it.
+        _worker = Task.Run(() => RunAsync(workerToken), CancellationToken.None);
         return Task.CompletedTask;
     }
 
@@ -186,7 +188,17 @@ public sealed class TableActivityPushNotificationService : ITableActivityPushNot
                 }
 
                 var notification = CreateActivityNotification(activityEvent, ResolveBranchName());
-                await _notificationSender.SendAsync(notification, devices, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await _notificationSender.SendAsync(notification, devices, cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    // The cursor stays where it was, so the next sweep queries this event again;
+                    // forgetting its id lets that sweep send it.
+                    _seenEvents.Remove(activityEvent.EventId);
+                    throw;
+                }
             }
 
             // Moving the cursor 1 ms past the newest event keeps that event out of the next query.

@@ -120,12 +120,13 @@ public sealed class ProductPriceEditItem : ObservableObject
 
     /// <summary>
     /// Current culture is tried first, so when the text is valid in both cultures the
-    /// current-culture reading wins.
+    /// current-culture reading wins. Group separators are not accepted, so a dot or a comma is only
+    /// ever a decimal point: "12.50" under a comma-decimal culture is 12.50, not 1250.
     /// </summary>
     private bool TryParsePrice(out decimal price)
     {
-        return decimal.TryParse(PriceText, NumberStyles.Number, CultureInfo.CurrentCulture, out price)
-            || decimal.TryParse(PriceText, NumberStyles.Number, CultureInfo.InvariantCulture, out price);
+        return decimal.TryParse(PriceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out price)
+            || decimal.TryParse(PriceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out price);
     }
 }
 
@@ -168,8 +169,8 @@ public sealed class ProductPortionInput : ObservableObject
         draft = new ProductPortionDraft(string.Empty, 0m);
         // Rejects a blank name, an unparsable price or a negative price. Zero is accepted.
         if (string.IsNullOrWhiteSpace(Name)
-            || !(decimal.TryParse(PriceText, NumberStyles.Number, CultureInfo.CurrentCulture, out var price)
-                || decimal.TryParse(PriceText, NumberStyles.Number, CultureInfo.InvariantCulture, out price))
+            || !(decimal.TryParse(PriceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var price)
+                || decimal.TryParse(PriceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out price))
             || price < 0)
         {
             return false;
@@ -225,8 +226,8 @@ public sealed class ProductEditPortionInput : ObservableObject
     {
         portion = new ProductEditPortion(PortionId, PriceId, Name, 0m);
         // Same two-culture parse and non-negative rule as ProductPortionInput. Zero is allowed.
-        if (!(decimal.TryParse(PriceText, NumberStyles.Number, CultureInfo.CurrentCulture, out var price)
-            || decimal.TryParse(PriceText, NumberStyles.Number, CultureInfo.InvariantCulture, out price))
+        if (!(decimal.TryParse(PriceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var price)
+            || decimal.TryParse(PriceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out price))
             || price < 0)
         {
             return false;
@@ -449,8 +450,8 @@ public sealed class PurchaseInvoiceLineInput : ObservableObject, IPurchaseInvoic
 
     private static bool TryParseMoney(string value, out decimal amount)
     {
-        return decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-            || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+        return decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out amount)
+            || decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amount);
     }
 }
 
@@ -555,7 +556,7 @@ public sealed class RawPurchaseInvoiceLineInput : ObservableObject, IPurchaseInv
 
     private static bool TryParseMoney(string value, out decimal amount)
     {
-        return decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-            || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+        return decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out amount)
+            || decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amount);
     }
 }

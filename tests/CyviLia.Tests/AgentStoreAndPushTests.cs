@@ -97,11 +97,13 @@ public sealed class AgentStoreAndPushTests : IDisposable
         var settings = new LocalServiceSettingsStore(FilePath("settings.json"));
         settings.Save(new LocalServiceSettings { WaiterAgentName = "Merkez" });
         var devices = new LocalPushDeviceStore(FilePath("push.json"));
+        // FCM keeps refusing the first phone; the other still gets each event once.
+        fcm.UnavailableTokens["tok-refused"] = true;
+        await devices.RegisterAsync(new("tok-refused", "c0", "Refused", "android", default, default), default);
         await devices.RegisterAsync(new("tok-a", "c1", "A", "android", default, default), default);
         var openTables = new OpenTablesRepository(db.Settings);
         var reports = new MobileReportService(db.Settings);
-        using var otherKey = RSA.Create(2048);
-        var service = new TableActivityPushNotificationService(openTables, reports, devices, new FirebasePushNotificationSender(WriteServiceAccount("sa.json", otherKey, fcm), fcm.BaseUrl), settings);
+        var service = new TableActivityPushNotificationService(openTables, reports, devices, new FirebasePushNotificationSender(WriteServiceAccount("sa.json", key, fcm), fcm.BaseUrl), settings);
         var ticket = db.Insert("Tickets", new { TicketNumber = "7", Date = DateTime.Now, IsClosed = false, TotalAmount = 8m, RemainingAmount = 8m });
         void Order(string name, bool calculatePrice, string? state) => db.Insert("Orders", new
         {
@@ -112,11 +114,7 @@ public sealed class AgentStoreAndPushTests : IDisposable
         Order("Cay", true, SambaOrderStates.Refund);
         Order("Ayran", false, SambaOrderStates.Gift);
 
-        // The first sweep fails at FCM (a key it does not know); once the account is mended, the next
-        // sweeps still send both events.
         await service.CheckNowAsync(default);
-        Assert.Empty(fcm.Messages);
-        WriteServiceAccount("sa.json", key, fcm);
         await service.CheckNowAsync(default);
         await service.CheckNowAsync(default);
         await service.NotifyWorkPeriodChangedAsync(new(true, 1, DateTime.Today, DateTime.Now.AddMinutes(1), 0), false, default);

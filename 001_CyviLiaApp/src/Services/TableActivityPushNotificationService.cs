@@ -187,18 +187,11 @@ public sealed class TableActivityPushNotificationService : ITableActivityPushNot
                     continue;
                 }
 
+                // A failed send ends the sweep and leaves the cursor where it was. The id stays seen,
+                // so the next sweep does not send this event again to the phones that already got it
+                // and goes on to the events after it.
                 var notification = CreateActivityNotification(activityEvent, ResolveBranchName());
-                try
-                {
-                    await _notificationSender.SendAsync(notification, devices, cancellationToken).ConfigureAwait(false);
-                }
-                catch
-                {
-                    // The cursor stays where it was, so the next sweep queries this event again;
-                    // forgetting its id lets that sweep send it.
-                    _seenEvents.Remove(activityEvent.EventId);
-                    throw;
-                }
+                await _notificationSender.SendAsync(notification, devices, cancellationToken).ConfigureAwait(false);
             }
 
             // Moving the cursor 1 ms past the newest event keeps that event out of the next query.

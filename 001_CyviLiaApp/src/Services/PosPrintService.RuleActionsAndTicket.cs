@@ -13,41 +13,41 @@ namespace CyviLia.App.Services
     {
         private sealed partial record SambaRuleAction
         {
-            private int ews = RuleId;
-            private int ewt = ActionId;
-            private int ewu = ContainerId;
-            private int ewv = RuleSortOrder;
-            private int eww = ContainerSortOrder;
-            private IReadOnlyDictionary<string, string> ewx = Parameters;
+            private int _ruleId = RuleId;
+            private int _actionId = ActionId;
+            private int _containerId = ContainerId;
+            private int _ruleSortOrder = RuleSortOrder;
+            private int _containerSortOrder = ContainerSortOrder;
+            private IReadOnlyDictionary<string, string> _parameters = Parameters;
 
             public int RuleId
             {
-                get => ews;
-                init => ews = value;
+                get => _ruleId;
+                init => _ruleId = value;
             }
 
             public int ActionId
             {
-                get => ewt;
-                init => ewt = value;
+                get => _actionId;
+                init => _actionId = value;
             }
 
             public int ContainerId
             {
-                get => ewu;
-                init => ewu = value;
+                get => _containerId;
+                init => _containerId = value;
             }
 
             public int RuleSortOrder
             {
-                get => ewv;
-                init => ewv = value;
+                get => _ruleSortOrder;
+                init => _ruleSortOrder = value;
             }
 
             public int ContainerSortOrder
             {
-                get => eww;
-                init => eww = value;
+                get => _containerSortOrder;
+                init => _containerSortOrder = value;
             }
 
             /// <summary>
@@ -56,8 +56,8 @@ namespace CyviLia.App.Services
             /// </summary>
             public IReadOnlyDictionary<string, string> Parameters
             {
-                get => ewx;
-                init => ewx = value;
+                get => _parameters;
+                init => _parameters = value;
             }
         }
 

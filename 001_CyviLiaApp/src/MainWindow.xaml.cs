@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         VersionTextBlock.Text = $"v{AppVersionInfo.Version}";
         // All repositories share this one settings service and read the database connection
         // through it.
-        var sambaSettingsService = new SambaSettingsService(@"C:\ProgramData\SambaPOS\SambaPOS5\SambaSettings.txt");
+        var sambaSettingsService = new SambaSettingsService(SambaSettingsService.DefaultSettingsPath);
         var sambaMenuRepository = new SambaMenuRepository(sambaSettingsService);
         var purchaseInvoiceRepository = new PurchaseInvoiceRepository(sambaSettingsService);
         var sambaAdministrationRepository = new SambaAdministrationRepository(sambaSettingsService);
@@ -873,8 +873,7 @@ public partial class MainWindow : Window
 
         // While a ComboBox dropdown is open, Enter is left to the ComboBox to pick its item,
         // instead of committing the row.
-        var sourceComboBox = e.OriginalSource as ComboBox;
-        if (sourceComboBox?.IsDropDownOpen == true)
+        if (e.OriginalSource is ComboBox { IsDropDownOpen: true })
         {
             return;
         }

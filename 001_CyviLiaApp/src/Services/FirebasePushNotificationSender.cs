@@ -107,10 +107,10 @@ public sealed class FirebasePushNotificationSender : IPushNotificationSender
                 throw new HttpRequestException($"FCM token {(int)response.StatusCode}: {text}", null, response.StatusCode);
             }
 
-            var token = JsonSerializer.Deserialize<JsonElement>(text);
-            _accessToken = token.GetProperty("access_token").GetString();
+            var tokenResponse = JsonSerializer.Deserialize<JsonElement>(text);
+            _accessToken = tokenResponse.GetProperty("access_token").GetString();
             // The token is renewed a minute before it runs out.
-            _accessTokenExpires = DateTimeOffset.UtcNow.AddSeconds(token.GetProperty("expires_in").GetInt32() - 60);
+            _accessTokenExpires = DateTimeOffset.UtcNow.AddSeconds(tokenResponse.GetProperty("expires_in").GetInt32() - 60);
             return _accessToken!;
         }
         finally

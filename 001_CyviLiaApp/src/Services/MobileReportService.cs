@@ -74,10 +74,10 @@ ORDER BY o.LastUpdateDateTime, o.Id;",
         var metrics = new List<MobileSimpleReportMetric>();
         foreach (var (state, label) in new[] { (SambaOrderStates.Refund, "Iade"), (SambaOrderStates.Gift, "Ikram") })
         {
-            var kind = orders.Where(o => SambaOrderStateJson.HasState(o.States, SambaOrderStates.StateName, state)).ToList();
-            rows.AddRange(kind.Select(o => new MobileSimpleReportRow(o.Product, o.Place, $"{label} {o.Time:dd.MM HH:mm}", o.Quantity, o.Amount)));
-            metrics.Add(new($"{label} sayi", kind.Count, "number"));
-            metrics.Add(new($"{label} cemi", kind.Sum(static o => o.Amount), "money"));
+            var stateOrders = orders.Where(o => SambaOrderStateJson.HasState(o.States, SambaOrderStates.StateName, state)).ToList();
+            rows.AddRange(stateOrders.Select(o => new MobileSimpleReportRow(o.Product, o.Place, $"{label} {o.Time:dd.MM HH:mm}", o.Quantity, o.Amount)));
+            metrics.Add(new($"{label} sayi", stateOrders.Count, "number"));
+            metrics.Add(new($"{label} cemi", stateOrders.Sum(static o => o.Amount), "money"));
         }
 
         return new MobileSimpleReport(startDate, endDateExclusive, "IADE VE IKRAM HESABATI", metrics, rows);

@@ -14,7 +14,7 @@ namespace CyviLia.App.Services
         private static readonly TimeSpan ListenerRefreshInterval = TimeSpan.FromSeconds(10);
         private static readonly TimeSpan SignalrConnectTimeout = TimeSpan.FromSeconds(2);
         private const string MessageServerSettingsPath = @"C:\ProgramData\SambaPOS\SambaPOS5\MessagingServerPort.dat";
-        private const string SambaSettingsPath = @"C:\ProgramData\SambaPOS\SambaPOS5\SambaSettings.txt";
+        private const string SambaSettingsPath = SambaSettingsService.DefaultSettingsPath;
         private const string SignalrConnectionData = "[{\"name\":\"Default\"}]";
         /// <summary>
         /// Proxy is off because every request goes to 127.0.0.1. The 2-second timeout keeps a dead

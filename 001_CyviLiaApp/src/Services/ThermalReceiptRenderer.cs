@@ -156,7 +156,7 @@ internal static class ThermalReceiptRenderer
             .ToList();
         // A row is as tall as its tallest wrapped cell. Shorter cells are padded with blank
         // segments so the columns stay aligned.
-        var height = cellLines.Max(cellLines => cellLines.Count);
+        var height = cellLines.Max(lines => lines.Count);
         var rendered = new List<string>(height);
         for (var lineIndex = 0; lineIndex < height; lineIndex++)
         {
@@ -284,7 +284,7 @@ internal static class ThermalReceiptRenderer
                 alignment = CellAlignment.Right;
             }
 
-            line = Regex.Replace(line, "<[^>]+>", string.Empty, RegexOptions.IgnoreCase);
+            line = TagRegex.Replace(line, string.Empty);
             foreach (var wrapped in WrapText(CleanText(line), charsPerLine))
             {
                 lines.Add(AlignText(wrapped, charsPerLine, alignment).TrimEnd());

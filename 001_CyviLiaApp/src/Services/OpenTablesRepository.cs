@@ -111,11 +111,11 @@ ORDER BY o.LastUpdateDateTime, o.Id;
         command.Parameters.Add("@gift", SqlDbType.NVarChar, 100).Value = $"%{SambaOrderStates.Gift}%";
         var events = await SambaDatabase.ReadAsync(command, reader =>
             // The LIKE only narrows the rows; the state JSON decides.
-            new[] { ("refund", SambaOrderStates.Refund), ("gift", SambaOrderStates.Gift) }
-                .Where(type => SambaOrderStateJson.HasState(reader.GetString(7), SambaOrderStates.StateName, type.Item2))
+            new[] { (EventType: "refund", State: SambaOrderStates.Refund), (EventType: "gift", State: SambaOrderStates.Gift) }
+                .Where(type => SambaOrderStateJson.HasState(reader.GetString(7), SambaOrderStates.StateName, type.State))
                 .Select(type => new TableActivityEventRow(
-                    $"{type.Item1}:{reader.GetInt32(0)}", reader.GetInt32(1), reader.GetString(2), reader.GetString(3),
-                    reader.GetString(4), reader.GetDecimal(5), reader.GetDecimal(6), type.Item1, reader.GetDateTime(8)))
+                    $"{type.EventType}:{reader.GetInt32(0)}", reader.GetInt32(1), reader.GetString(2), reader.GetString(3),
+                    reader.GetString(4), reader.GetDecimal(5), reader.GetDecimal(6), type.EventType, reader.GetDateTime(8)))
                 .ToList(), cancellationToken);
         return events.SelectMany(rows => rows).ToList();
     }

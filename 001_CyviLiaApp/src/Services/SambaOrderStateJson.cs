@@ -22,13 +22,13 @@ internal static class SambaOrderStateJson
     {
         foreach (var node in ParseArray(orderStates))
         {
-            if (node is not JsonObject obj)
+            if (node is not JsonObject stateObject)
             {
                 continue;
             }
 
-            if (string.Equals(GetString(obj, "SN"), stateName, StringComparison.OrdinalIgnoreCase) &&
-                string.Equals(GetString(obj, "S"), state, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(GetString(stateObject, "SN"), stateName, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(GetString(stateObject, "S"), state, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
@@ -84,14 +84,14 @@ internal static class SambaOrderStateJson
     {
         foreach (var node in array)
         {
-            if (node is not JsonObject obj)
+            if (node is not JsonObject stateObject)
             {
                 continue;
             }
 
-            if (string.Equals(GetString(obj, "SN"), stateName, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(GetString(stateObject, "SN"), stateName, StringComparison.OrdinalIgnoreCase))
             {
-                return obj;
+                return stateObject;
             }
         }
 
@@ -127,8 +127,8 @@ internal static class SambaOrderStateJson
     private static string FormatSambaDate(DateTime value)
     {
         // Unspecified kind is treated as local time when taking the offset.
-        var utcOffset = new DateTimeOffset(value);
-        var offset = utcOffset.ToString("zzz", CultureInfo.InvariantCulture).Replace(":", string.Empty, StringComparison.Ordinal);
-        return utcOffset.ToUnixTimeMilliseconds() + offset;
+        var local = new DateTimeOffset(value);
+        var offset = local.ToString("zzz", CultureInfo.InvariantCulture).Replace(":", string.Empty, StringComparison.Ordinal);
+        return local.ToUnixTimeMilliseconds() + offset;
     }
 }
